@@ -158,7 +158,7 @@ namespace GARRETRA.EC.Directory.Model
                             // nothing else.
                             boundDataset.IsIndexed      = new string[] { "yes", "oui", "sì", "tak" }.Contains(reader["index"].ToString().ToLower());
                             // Any member type other than DATA is treated as a view.
-                            boundDataset.Type           = reader["memtype"].ToString() == "DATA" ? Dataset.eType.Table : Dataset.eType.View;
+                            boundDataset.Type           = reader["memtype"].ToString() == "DATA" ? Dataset.eType.Data : Dataset.eType.View;
                             collection.Add(reader["memname"].ToString(), boundDataset);
                         }
                     }

@@ -66,13 +66,13 @@ namespace GARRETRA.EC.Directory.Model
             int dotLocation = sbip.LastIndexOf('(');
             string extension = sbip.Substring(dotLocation + 1, sbip.Length - dotLocation - 2);
 
-            if (File.Exists(path))
+            if (System.IO.File.Exists(path))
             {
                 string newPath = ParentPath(path) + "\\" + newName + "." + extension;
 
                 s_Logger.InfoFormat("Renaming file: path = \"{0}\", new name = \"{1}\"", path, newName);
 
-                File.Move(path, newPath);
+                System.IO.File.Move(path, newPath);
               }
             else
             {
@@ -99,10 +99,10 @@ namespace GARRETRA.EC.Directory.Model
         {
             string path = PathFromSBIP(sbip);
 
-            if (File.Exists(path))
+            if (System.IO.File.Exists(path))
             {
                 s_Logger.InfoFormat("Deleting file: File path = \"{0}\"", path);
-                File.Delete(path);
+                System.IO.File.Delete(path);
             }
             else
             {
@@ -118,7 +118,7 @@ namespace GARRETRA.EC.Directory.Model
             System.IO.Directory.CreateDirectory(ParentPath(path));
             s_Logger.InfoFormat("Attempting to copy content to DAV: davPath = \"{0}\", contentPath = \"{1}\"",
                 path, contentPath);
-            File.Copy(contentPath,path, true); //overwrite, if exists, to mimic Dav behavior
+            System.IO.File.Copy(contentPath,path, true); //overwrite, if exists, to mimic Dav behavior
             s_Logger.DebugFormat("Copied content to DAV: davPath = \"{0}\", contentPath = \"{1}\"",
                 path, contentPath);
         }
@@ -130,7 +130,7 @@ namespace GARRETRA.EC.Directory.Model
 
             s_Logger.DebugFormat("Attempting to download DAV content: DAV path = \"{0}\", destination = \"{1}\"",
                 path, destPath);
-            File.Copy(path, destPath, true);
+            System.IO.File.Copy(path, destPath, true);
             s_Logger.DebugFormat("Downloaded DAV content: DAV path = \"{0}\", destination = \"{1}\"",
                 path, destPath);
         }

@@ -359,7 +359,7 @@ namespace GARRETRA.EC.Directory.Model
             bool isMVS = (m_FileSystem == Server.eFileSystem.MVS);
             GARRETRAFileTransfer transfer;
 
-            if (mode == Server.eTransferMode.ServerXferModeBinary)
+            if (mode == Server.eTransferMode.Binary)
                 transfer = new GARRETRABinaryTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
             else
                 transfer = new GARRETRATextTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
@@ -375,7 +375,7 @@ namespace GARRETRA.EC.Directory.Model
             bool isMVS = (m_FileSystem == Server.eFileSystem.MVS);
             GARRETRAFileTransfer transfer;
 
-            if (mode == Server.eTransferMode.ServerXferModeBinary)
+            if (mode == Server.eTransferMode.Binary)
                 transfer = new GARRETRABinaryTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
             else
                 transfer = new GARRETRATextTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
@@ -388,7 +388,7 @@ namespace GARRETRA.EC.Directory.Model
             bool isMVS = (m_FileSystem == Server.eFileSystem.MVS);
             GARRETRAFileTransfer transfer;
 
-            if (mode == Server.eTransferMode.ServerXferModeBinary)
+            if (mode == Server.eTransferMode.Binary)
                 transfer = new GARRETRABinaryTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
             else
                 transfer = new GARRETRATextTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
@@ -435,7 +435,7 @@ namespace GARRETRA.EC.Directory.Model
             bool isMVS = (m_FileSystem == Server.eFileSystem.MVS);
             GARRETRAFileTransfer transfer;
 
-            if (mode == Server.eTransferMode.ServerXferModeBinary)
+            if (mode == Server.eTransferMode.Binary)
                 transfer = new GARRETRABinaryTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);
             else
                 transfer = new GARRETRATextTransfer(m_IOMFileService, isMVS, m_TransferProgressEventHandler, m_TransferProgressData);

@@ -929,7 +929,7 @@ namespace GARRETRA.EC.Directory.Model
                         newDataset.IsIndexed = new string[] { "yes", "oui", "sì", "tak" }.Contains(reader["index"].ToString().ToLower());
                         // Any member type other than DATA is treated as a view, which the query
                         // limits to VIEW.
-                        newDataset.Type = reader["memtype"].ToString() == "DATA" ? Dataset.eType.Table :   Dataset.eType.View;
+                        newDataset.Type = reader["memtype"].ToString() == "DATA" ? Dataset.eType.Data :   Dataset.eType.View;
                         // Keyed by member name, so the collection's handling of duplicate keys
                         // applies if a name repeats.
                         collection.Add(reader["memname"].ToString(), newDataset);

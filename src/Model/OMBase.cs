@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Globalization;
 using System.IO;
+using GARRETRA.EC.Utilities;
 
 namespace GARRETRA.EC.Directory.Model
 {

@@ -42,7 +42,7 @@ namespace GARRETRA.EC.Directory.Model
         public void GetContent(string localFolderPath)
         {
             // Content can only be fetched when a content service is configured.
-            if (Broker.ContentServiceType == Broker.eContentServiceType.None)
+            if (Broker.ContentServiceType == eContentService.None)
                 throw new InvalidOperationException("DAV content services must be configured to retrieve project");
             
             // Must handle case where update is called on new object that has never been saved to DAV
@@ -113,7 +113,7 @@ namespace GARRETRA.EC.Directory.Model
         /// </summary>
         public override void Update()
         {
-            if (Broker.ContentServiceType == Broker.eContentServiceType.None)
+            if (Broker.ContentServiceType == eContentService.None)
                 throw new InvalidOperationException("DAV content services must be configured to save project");
 
             if (Name == null)

@@ -128,7 +128,7 @@ namespace GARRETRA.EC.Directory.Model
         /// </summary>
         public override void Update()
         {
-            if (Broker.ContentServiceType != Broker.eContentServiceType.None)
+            if (Broker.ContentServiceType != eContentService.None)
             {
                 InitContentService();
 

@@ -158,14 +158,14 @@ namespace GARRETRA.EC.Directory.Model
 
             // Checked up front so a missing local file gives an ArgumentException naming
             // contentPath, before any DAV call.
-            if (!File.Exists(contentPath))
+            if (!System.IO.File.Exists(contentPath))
             {
                 throw new ArgumentException(String.Format("Content does not exist at {0}",
                     contentPath), "contentPath");
             }
 
             s_Logger.DebugFormat("Reading content file at: {0}", contentPath);
-            var contents = File.ReadAllBytes(contentPath);
+            var contents = System.IO.File.ReadAllBytes(contentPath);
 
             // The service has separate create and update calls, so existence decides which one
             // runs.
@@ -188,7 +188,7 @@ namespace GARRETRA.EC.Directory.Model
 
             var contents = m_WIPDAVService.getItem(sbip);
             // Overwrites destPath if it exists.
-            File.WriteAllBytes(destPath, contents);
+            System.IO.File.WriteAllBytes(destPath, contents);
             s_Logger.InfoFormat("\"{0}\" bytes retrieved from DAV to \"{1}\"", contents.Length, destPath);
         }
 

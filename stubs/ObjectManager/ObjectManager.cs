@@ -1,0 +1,139 @@
+// Stand-in for the object manager's interop (namespace GARRETRAObjectManager): server and login
+// definitions, the factory that creates workspaces on the stand-in workspace server, and the
+// keeper of created objects that the OLE DB stand-in searches.
+using System;
+using System.Collections.Generic;
+
+namespace GARRETRAObjectManager
+{
+    public enum Protocols
+    {
+        ProtocolCOM = 0,
+        ProtocolBridge = 2
+    }
+
+    public interface ServerDef
+    {
+        string Name { get; set; }
+        string LogicalName { get; set; }
+        string MachineDNSName { get; set; }
+        int Port { get; set; }
+        Protocols Protocol { get; set; }
+        string ServiceName { get; set; }
+        string BridgeSecurityPackage { get; set; }
+        string BridgeEncryptionAlgorithm { get; set; }
+        int BridgeEncryptionLevel { get; set; }
+    }
+
+    public class ServerDefClass : ServerDef
+    {
+        public string Name { get; set; }
+        public string LogicalName { get; set; }
+        public string MachineDNSName { get; set; }
+        public int Port { get; set; }
+        public Protocols Protocol { get; set; }
+        public string ServiceName { get; set; }
+        public string BridgeSecurityPackage { get; set; }
+        public string BridgeEncryptionAlgorithm { get; set; }
+        public int BridgeEncryptionLevel { get; set; }
+    }
+
+    public interface LoginDef
+    {
+        string Name { get; set; }
+        string DomainName { get; set; }
+        string LoginName { get; set; }
+        string Password { get; set; }
+    }
+
+    public class LoginDefClass : LoginDef
+    {
+        public string Name { get; set; }
+        public string DomainName { get; set; }
+        public string LoginName { get; set; }
+        public string Password { get; set; }
+    }
+
+    public interface IApplicationNameContext
+    {
+        string ApplicationName { get; set; }
+    }
+
+    public interface ObjectFactoryMulti2
+    {
+        bool UseXMLInErrorInfo { get; set; }
+        object CreateObjectByServer(string name, bool synchronous, ServerDef serverDef, string loginName, string password);
+        object CreateObjectByLogicalNameAndLogins(string name, bool synchronous, SASOMI.IOMI omi, string logicalName,
+            LoginDef omrLogin, LoginDef serverLogin, string options);
+    }
+
+    public class ObjectFactoryMulti2Class : ObjectFactoryMulti2, IApplicationNameContext
+    {
+        public bool UseXMLInErrorInfo { get; set; }
+        public string ApplicationName { get; set; }
+
+        public object CreateObjectByServer(string name, bool synchronous, ServerDef serverDef, string loginName, string password)
+        {
+            throw new NotImplementedException("issue 5: ObjectFactoryMulti2Class.CreateObjectByServer");
+        }
+
+        public object CreateObjectByLogicalNameAndLogins(string name, bool synchronous, SASOMI.IOMI omi, string logicalName,
+            LoginDef omrLogin, LoginDef serverLogin, string options)
+        {
+            throw new NotImplementedException("issue 5: ObjectFactoryMulti2Class.CreateObjectByLogicalNameAndLogins");
+        }
+    }
+
+    public interface ObjectKeeper
+    {
+        void AddObject(int id, string name, object obj);
+        void RemoveObject(object obj);
+    }
+
+    /// <summary>
+    /// Keeps the objects handed to it, process-wide, so that another component can find them.
+    /// </summary>
+    public class ObjectKeeperClass : ObjectKeeper
+    {
+        private static readonly List<object> s_Objects = new List<object>();
+
+        public void AddObject(int id, string name, object obj)
+        {
+            lock (s_Objects)
+                if (!s_Objects.Contains(obj))
+                    s_Objects.Add(obj);
+        }
+
+        public void RemoveObject(object obj)
+        {
+            lock (s_Objects)
+                s_Objects.Remove(obj);
+        }
+
+        /// <summary>
+        /// The kept objects that match, for the OLE DB stand-in.
+        /// </summary>
+        public static T Find<T>(Predicate<T> match) where T : class
+        {
+            lock (s_Objects)
+                foreach (object obj in s_Objects)
+                {
+                    T t = obj as T;
+                    if (t != null && match(t))
+                        return t;
+                }
+            return null;
+        }
+    }
+}
+
+namespace SASOMI
+{
+    /// <summary>
+    /// Stand-in for the metadata server's client interface: the connection the object manager
+    /// uses to look up a workspace server by logical name.
+    /// </summary>
+    public interface IOMI
+    {
+    }
+}
