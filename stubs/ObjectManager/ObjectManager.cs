@@ -126,14 +126,3 @@ namespace GARRETRAObjectManager
         }
     }
 }
-
-namespace SASOMI
-{
-    /// <summary>
-    /// Stand-in for the metadata server's client interface: the connection the object manager
-    /// uses to look up a workspace server by logical name.
-    /// </summary>
-    public interface IOMI
-    {
-    }
-}
