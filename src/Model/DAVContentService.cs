@@ -44,9 +44,9 @@ namespace GARRETRA.EC.Directory.Model
 
             if (DavCollection.Exists(path, DavContext))
             {
-                // The new name replaces only the last sbip segment. For example "/A/B/old" with
-                // "new" becomes root + "/A/new".
-                string newPath = PathFromSBIP(ParentSBIP(sbip) + newName);
+                // The new name replaces only the last sbip segment. For example "/A/B/old/" with
+                // "new" becomes root + "/A/B/new".
+                string newPath = PathFromSBIP(ParentSBIP(sbip.TrimEnd('/')) + "/" + newName);
 
                 s_Logger.DebugFormat("Attempting to rename DAV folder: DAV path = \"{0}\", new path = \"{1}\"",
                     path, newPath);
@@ -67,7 +67,8 @@ namespace GARRETRA.EC.Directory.Model
 
             if (DavFile.Exists(path, DavContext))
             {
-                string newPath = PathFromSBIP(ParentSBIP(sbip) + newName);
+                // The item keeps its public type: "/A/old(Report)" with "new" becomes root + "/A/new(Report)".
+                string newPath = PathFromSBIP(ParentSBIP(sbip) + "/" + newName + sbip.Substring(sbip.LastIndexOf('(')));
 
                 s_Logger.DebugFormat("Attempting to renaming DAV file: DAV path = \"{0}\", new path = \"{1}\"", 
                     path, newPath);

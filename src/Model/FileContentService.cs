@@ -42,7 +42,7 @@ namespace GARRETRA.EC.Directory.Model
                 string path = PathFromSBIP(sbip);
             if (System.IO.Directory.Exists(path))
             {
-                string newPath = ParentPath(path) + "\\" + newName;
+                string newPath = ParentPath(path.TrimEnd('\\')) + "\\" + newName;
 
                     s_Logger.InfoFormat("Renaming folder: path = \"{0}\", new name = \"{1}\"", path, newName);
 
@@ -61,14 +61,14 @@ namespace GARRETRA.EC.Directory.Model
             string path = PathFromSBIP(sbip);
 
             // Expects the sbip to end with an extension in parentheses. For example
-            // "/R/Sales(xls)" gives "xls", and the file is renamed to "newName.xls". With no '('
+            // "/R/Sales(xls)" gives "xls", and the file is renamed to "newName(xls)". With no '('
             // the index is -1, and Substring either takes the wrong text or throws.
             int dotLocation = sbip.LastIndexOf('(');
             string extension = sbip.Substring(dotLocation + 1, sbip.Length - dotLocation - 2);
 
             if (System.IO.File.Exists(path))
             {
-                string newPath = ParentPath(path) + "\\" + newName + "." + extension;
+                string newPath = ParentPath(path) + "\\" + newName + "(" + extension + ")";
 
                 s_Logger.InfoFormat("Renaming file: path = \"{0}\", new name = \"{1}\"", path, newName);
 

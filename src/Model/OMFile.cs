@@ -152,6 +152,7 @@ namespace GARRETRA.EC.Directory.Model
                 s_Logger.Info(String.Format(CultureInfo.InvariantCulture, "Renaming DAV content: DAV path = {0}, new name = {1}",  oldsbip, newSBIPname));
                 // Content is renamed before the metadata is saved, because saving metadata changes
                 // the SBIP that locates the content.
+                InitContentService();
                 m_ContentService.RenameItem(oldsbip, Name);
 
                 Broker.PutObject(GetType(), ToXML());
