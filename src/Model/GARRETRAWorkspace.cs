@@ -538,7 +538,10 @@ namespace GARRETRA.EC.Directory.Model
         private void OnTimer(Object state)
         {
             // Runs on a timer thread; status is set before the event is raised so handlers see the
-            // expired state.
+            // expired state. The broker's WorkspaceTimeout decides first: only Abandon lets it expire.
+            var ea = new WorkspaceTimeoutEventArgs() { Server = m_Server, Workspace = this, Timeout = m_Lifetime };
+            m_Server.Broker.RaiseWorkspaceTimeout(this, ref ea);
+            if (ea.Action != WorkspaceTimeoutEventArgs.eActions.Abandon) return;
             Status = eState.Expired;
             if (Expired != null) Expired(this, EventArgs.Empty);
         }

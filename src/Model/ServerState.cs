@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.Reflection;
 
 namespace GARRETRA.EC.Directory.Model
 {
@@ -7,6 +10,16 @@ namespace GARRETRA.EC.Directory.Model
     /// </summary>
     public class ServerState : ConnectionState
     {
+        // The macro variables in which the workspace server reports its facts.
+        private static readonly string[] s_FactNames = new string[]
+        {
+            "SERVERVERSION", "SERVERVERSIONLONG", "SERVICEPACK", "OSNAME", "OSFAMILY", "OSVERSION",
+            "JOBID", "SERVERUSER", "CLIENTUSER", "HOSTNAME", "CPUCOUNT", "MODELNAME", "MODELNUMBER",
+            "SERIALNUMBER", "SERVERDATETIME"
+        };
+
+        private static readonly log4net.ILog s_Logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         public ServerState()
         {
         }
@@ -32,19 +45,65 @@ namespace GARRETRA.EC.Directory.Model
         public char PathDelimiter { get; private set; }
         public TimeSpan TimeOffset { get; private set; }
 
+        /// <summary>
+        /// Reads the server's facts through a new workspace and marks the connection made.
+        /// </summary>
         public void Initialize(GARRETRA.IWorkspace iWS)
         {
-            throw new NotImplementedException("issue 5: ServerState.Initialize");
+            ConnectStatus = eConnectStatus.Initialize;
+            DateTime clientNow = DateTime.Now;
+            StringDictionary facts = GARRETRAWorkspace.GetGARRETRAMacroValues(iWS, s_FactNames);
+
+            GARRETRAVersion = facts["SERVERVERSION"];
+            GARRETRAVersionLong = facts["SERVERVERSIONLONG"];
+            ServicePackLevel = facts["SERVICEPACK"];
+            Encoding = GARRETRAWorkspace.GetGARRETRASystemOption(iWS, "ENCODING");
+            OSName = facts["OSNAME"];
+            OSFamily = facts["OSFAMILY"];
+            OSVersion = facts["OSVERSION"];
+            JobOrProcessID = facts["JOBID"];
+            ServerUserID = facts["SERVERUSER"];
+            ClientUserID = facts["CLIENTUSER"];
+            DNSName = facts["HOSTNAME"];
+            int cpus;
+            CPUCount = int.TryParse(facts["CPUCOUNT"], NumberStyles.Integer, CultureInfo.InvariantCulture, out cpus) ? cpus : 1;
+            ModelName = facts["MODELNAME"];
+            ModelNumber = facts["MODELNUMBER"];
+            SerialNumber = facts["SERIALNUMBER"];
+
+            // The family names the file system: z/OS data sets, Windows drives, else Unix paths.
+            string family = (OSFamily ?? string.Empty).Trim();
+            if (family.Equals("z/OS", StringComparison.OrdinalIgnoreCase))
+                FileSystem = Server.eFileSystem.MVS;
+            else if (family.Equals("Windows", StringComparison.OrdinalIgnoreCase))
+                FileSystem = Server.eFileSystem.Windows;
+            else
+                FileSystem = Server.eFileSystem.Unix;
+            PathDelimiter = (FileSystem == Server.eFileSystem.Windows ? '\\' : '/');
+
+            // The offset moves server times to client times, to the nearest minute.
+            DateTime serverNow;
+            if (DateTime.TryParse(facts["SERVERDATETIME"], CultureInfo.InvariantCulture, DateTimeStyles.None, out serverNow))
+                TimeOffset = TimeSpan.FromMinutes(Math.Round((clientNow - serverNow).TotalMinutes));
+            else
+                TimeOffset = TimeSpan.Zero;
+
+            s_Logger.InfoFormat("Server {0} {1} on {2} ({3}), file system {4}", GARRETRAVersion, OSName, DNSName, OSFamily, FileSystem);
+            ConnectStatus = eConnectStatus.Connected;
         }
 
         public void Disconnect()
         {
-            throw new NotImplementedException("issue 5: ServerState.Disconnect");
+            ConnectStatus = eConnectStatus.None;
+            GridConnectStatus = eConnectStatus.None;
         }
 
+        /// <summary>
+        /// The folder of the server's temporary library.
+        /// </summary>
         public string GetTempPath(GARRETRA.IWorkspace iWS)
         {
-            throw new NotImplementedException("issue 5: ServerState.GetTempPath");
+            return GARRETRAWorkspace.GetGARRETRASystemOption(iWS, "WORK");
         }
     }
 }

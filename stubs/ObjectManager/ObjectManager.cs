@@ -3,6 +3,8 @@
 // keeper of created objects that the OLE DB stand-in searches.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.InteropServices;
 
 namespace GARRETRAObjectManager
 {
@@ -72,15 +74,51 @@ namespace GARRETRAObjectManager
         public bool UseXMLInErrorInfo { get; set; }
         public string ApplicationName { get; set; }
 
+        /// <summary>
+        /// Opens a workspace on the stand-in server at the definition's host and port. COM connects as
+        /// the current user, as does the bridge with the Negotiate package (IWA); otherwise the login
+        /// must be an account, or a one-time password, the metadata stand-in accepts.
+        /// </summary>
         public object CreateObjectByServer(string name, bool synchronous, ServerDef serverDef, string loginName, string password)
         {
-            throw new NotImplementedException("issue 5: ObjectFactoryMulti2Class.CreateObjectByServer");
+            GARRETRA.LocalWorkspaceServer server = FindServer(serverDef.MachineDNSName, serverDef.Protocol == Protocols.ProtocolCOM ? 0 : serverDef.Port);
+            if (serverDef.Protocol == Protocols.ProtocolCOM || serverDef.BridgeSecurityPackage == "Negotiate")
+                return server.CreateWorkspace(System.Environment.UserName);
+            return server.CreateWorkspace(CheckLogin(loginName, password));
         }
 
+        /// <summary>
+        /// Opens a workspace on the server the metadata registers under the logical name. Without a
+        /// server login the metadata login is used, and without that the current user (IWA).
+        /// </summary>
         public object CreateObjectByLogicalNameAndLogins(string name, bool synchronous, SASOMI.IOMI omi, string logicalName,
             LoginDef omrLogin, LoginDef serverLogin, string options)
         {
-            throw new NotImplementedException("issue 5: ObjectFactoryMulti2Class.CreateObjectByLogicalNameAndLogins");
+            string host, authDomain;
+            int port;
+            if (omi == null || !omi.FindLogicalServer(logicalName, out host, out port, out authDomain))
+                throw new COMException("No server is registered under the logical name " + logicalName, unchecked((int)0x80042003));
+            GARRETRA.LocalWorkspaceServer server = FindServer(host, port);
+            LoginDef login = (serverLogin != null && !string.IsNullOrEmpty(serverLogin.LoginName)) ? serverLogin : omrLogin;
+            if (login == null || string.IsNullOrEmpty(login.LoginName))
+                return server.CreateWorkspace(System.Environment.UserName);
+            return server.CreateWorkspace(CheckLogin(login.LoginName, login.Password));
+        }
+
+        private static GARRETRA.LocalWorkspaceServer FindServer(string host, int port)
+        {
+            GARRETRA.LocalWorkspaceServer server = GARRETRA.LocalWorkspaceServer.Find(host, port);
+            if (server == null)
+                throw new COMException(string.Format(CultureInfo.InvariantCulture, "No workspace server at {0}:{1}", host, port), unchecked((int)0x800706BA));
+            return server;
+        }
+
+        private static string CheckLogin(string user, string password)
+        {
+            if (string.IsNullOrEmpty(user) ||
+                !(SASOMI.MetadataServer.CheckAccount(user, password) || SASOMI.MetadataServer.RedeemOneTimePassword(user, password)))
+                throw new COMException("The login for " + user + " was refused.", unchecked((int)0x8007052E));
+            return user;
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the workspace server's client interop (namespace GARRETRA): the interfaces and enums
-// the directory code calls. The in-process stand-in server implements them.
+// the directory code calls. The in-process stand-in server (LocalWorkspaceServer.cs) implements them; its
+// language service also implements LanguageService_1_1 and ODS_1_1, its file service the newer versions.
 using System;
 
 namespace GARRETRA
@@ -83,23 +84,23 @@ namespace GARRETRA
         IFileref AssignFileref(string name, string engine, string physicalName, string options, out string assignedName);
         void DeassignFileref(string name);
         void DeleteFile(string path);
-        void ListFilerefs(ref Array names, out Array engines, out Array paths, out Array typeCategories, out Array errors);
-        void ListFiles(string path, FileServiceListFilesMode mode, ref Array filters, out string listedPath,
-            out Array names, out Array typeCategories, out Array typeNames, out Array sizes, out Array modTimes, out Array errors);
+        void ListFilerefs(ref Array fieldMask, out Array names, out Array engines, out Array paths, out Array accessMethods);
+        void ListFiles(string path, FileServiceListFilesMode mode, ref Array fieldMask, out string listedPath,
+            out Array names, out Array typeNames, out Array typeCategories, out Array sizes, out Array modTimes, out Array engines);
         string MakeDirectory(string parentPath, string name);
         void RenameFile(string oldPath, string newPath);
     }
 
     public interface IFileService_1_2
     {
-        void ListFiles_3(string path, int mode, ref Array filters, out string listedPath,
-            out Array names, out Array typeCategories, out Array typeNames, out Array sizes, out Array modTimes, out Array errors);
+        void ListFiles_3(string path, int mode, ref Array fieldMask, out string listedPath,
+            out Array names, out Array typeNames, out Array typeCategories, out Array sizes, out Array modTimes, out Array engines);
     }
 
     public interface IFileService_1_3
     {
-        void ListFiles_4(string path, int mode, ref Array filters, out string listedPath,
-            out Array names, out Array typeCategories, out Array typeNames, out Array sizes, out Array modTimes, out Array errors);
+        void ListFiles_4(string path, int mode, ref Array fieldMask, out string listedPath,
+            out Array names, out Array typeNames, out Array typeCategories, out Array sizes, out Array modTimes, out Array engines);
     }
 
     public enum StreamOpenMode
@@ -133,7 +134,7 @@ namespace GARRETRA
     {
         string Separator { set; }
         string Read(int numChars);
-        void ReadLines(int numLines, out Array lines, out Array flags);
+        void ReadLines(int numLines, out Array flags, out Array lines);
         void Write(string text);
         void Close();
     }
