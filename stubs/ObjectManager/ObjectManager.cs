@@ -76,13 +76,14 @@ namespace GARRETRAObjectManager
 
         /// <summary>
         /// Opens a workspace on the stand-in server at the definition's host and port. COM connects as
-        /// the current user, as does the bridge with the Negotiate package (IWA); otherwise the login
-        /// must be an account, or a one-time password, the metadata stand-in accepts.
+        /// the current user, as do the bridge with the Negotiate package (IWA) and a blank login (the
+        /// server's own account); otherwise the login must be an account, or a one-time password, the
+        /// metadata stand-in accepts.
         /// </summary>
         public object CreateObjectByServer(string name, bool synchronous, ServerDef serverDef, string loginName, string password)
         {
             GARRETRA.LocalWorkspaceServer server = FindServer(serverDef.MachineDNSName, serverDef.Protocol == Protocols.ProtocolCOM ? 0 : serverDef.Port);
-            if (serverDef.Protocol == Protocols.ProtocolCOM || serverDef.BridgeSecurityPackage == "Negotiate")
+            if (serverDef.Protocol == Protocols.ProtocolCOM || serverDef.BridgeSecurityPackage == "Negotiate" || string.IsNullOrEmpty(loginName))
                 return server.CreateWorkspace(System.Environment.UserName);
             return server.CreateWorkspace(CheckLogin(loginName, password));
         }
