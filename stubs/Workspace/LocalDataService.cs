@@ -14,14 +14,13 @@ namespace GARRETRA
     {
         private readonly LocalWorkspace m_WS;
         private readonly Dictionary<string, LocalLibref> m_Librefs = new Dictionary<string, LocalLibref>(StringComparer.OrdinalIgnoreCase);
-        private static readonly string s_SashelpFolder = Path.Combine(Path.GetTempPath(), "GARRETRA.Work", "SASHELP");
 
         internal LocalDataService(LocalWorkspace ws)
         {
             m_WS = ws;
-            Directory.CreateDirectory(s_SashelpFolder);
+            string sashelp = Directory.CreateDirectory(Path.Combine(ws.WorkFolder, "sashelp")).FullName;
             Add(new LocalLibref("WORK", "BASE", new[] { ws.WorkFolder }, false, true));
-            Add(new LocalLibref("SASHELP", "BASE", new[] { s_SashelpFolder }, true, false));
+            Add(new LocalLibref("SASHELP", "BASE", new[] { sashelp }, true, false));
         }
 
         internal IEnumerable<LocalLibref> Librefs { get { return m_Librefs.Values.ToArray(); } }
