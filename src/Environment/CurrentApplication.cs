@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace GARRETRA.EC.Environment
 {
@@ -7,9 +8,19 @@ namespace GARRETRA.EC.Environment
     /// </summary>
     public static class CurrentApplication
     {
+        /// <summary>
+        /// The folder the application's parts share their data in (saved searches, for example),
+        /// under the user's application data; created on first use.
+        /// </summary>
         public static string SharedDataFolder
         {
-            get { throw new NotImplementedException("issue 3: CurrentApplication.SharedDataFolder"); }
+            get
+            {
+                string path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+                    "GARRETRA.EC", "SharedData");
+                System.IO.Directory.CreateDirectory(path);
+                return path;
+            }
         }
     }
 }

@@ -15,7 +15,7 @@ namespace GARRETRA.EC.Utilities
         private readonly object m_Sync = new object();
         private bool m_fDisposed;
 
-        private static readonly log4net.ILog s_Logger = log4net.LogManager.GetLogger(typeof(Pool));
+        private static readonly log4net.ILog s_Logger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         public Pool(Func<ePriority, IPoolable> factory)
         {
