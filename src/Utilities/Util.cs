@@ -51,16 +51,17 @@ namespace GARRETRA.EC.Utilities
         }
 
         /// <summary>
-        /// Warns, with the caller's stack, when a call that blocks on a server runs on a
-        /// single-threaded apartment thread: that is a host's user-interface thread, which must
-        /// not wait on the network.
+        /// Warns, with the caller's stack, when a call that blocks on a server runs on a thread
+        /// that must not block: a host's user-interface thread, known by its single-threaded
+        /// apartment and the synchronization context its message loop installs.
         /// </summary>
         public static void CheckThread()
         {
             Thread thread = Thread.CurrentThread;
-            if (thread.GetApartmentState() == ApartmentState.STA)
-                s_Logger.WarnFormat("A blocking server call runs on the STA thread {0} ({1}):\r\n{2}",
-                    thread.ManagedThreadId, thread.Name, new System.Diagnostics.StackTrace(1));
+            SynchronizationContext context = SynchronizationContext.Current;
+            if (thread.GetApartmentState() == ApartmentState.STA && context != null && context.GetType() != typeof(SynchronizationContext))
+                s_Logger.WarnFormat("A blocking server call runs on the user-interface thread {0} ({1}):\r\n{2}",
+                    thread.ManagedThreadId, context.GetType().Name, new System.Diagnostics.StackTrace(1));
         }
 
         /// <summary>
