@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -9,10 +10,12 @@ namespace GARRETRA.EC.Utilities
 {
     /// <summary>
     /// Diagnostic message receiver: raises MessageReceived, with the DMRMessage as sender, for each
-    /// message sent to its name from any process on this machine. The channel is a mailbox folder
-    /// named after the receiver under the system temp folder: a sender drops a file there (DMR.Send)
-    /// and the receiver, which looks every c_Poll milliseconds, reads and deletes it. With the
-    /// Application scope one receiver of a name listens per application: a newer one takes over.
+    /// message sent to its name from any process on this machine. The channel is a folder per
+    /// receiver name under the system temp folder, holding a mailbox per listening process (named
+    /// by its id): a sender (DMR.Send) drops the message as a file into each living process's
+    /// mailbox, and each receiver, which looks every c_Poll milliseconds, reads and deletes it.
+    /// With the Application scope one receiver of a name listens per application: a newer one
+    /// takes over.
     /// </summary>
     public class DMR
     {
@@ -35,27 +38,56 @@ namespace GARRETRA.EC.Utilities
         public DMR(string name, eScope scope, bool fStart)
         {
             m_Name = name;
-            m_Mailbox = MailboxPath(name);
+            m_Mailbox = Path.Combine(NamePath(name), Process.GetCurrentProcess().Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
             System.IO.Directory.CreateDirectory(m_Mailbox);
             if (fStart)
                 Start();
         }
 
         /// <summary>
-        /// Sends a message to the receiver of a name, from this process or any other.
+        /// Sends a message to every listening receiver of a name, from this process or any other.
         /// </summary>
         public static void Send(string name, string text)
         {
-            string mailbox = MailboxPath(name);
-            System.IO.Directory.CreateDirectory(mailbox);
-            string file = Path.Combine(mailbox, string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                "{0:D20}-{1:N}", DateTime.UtcNow.Ticks, Guid.NewGuid()));
-            // Written under another name first, so the receiver never reads half a message.
-            System.IO.File.WriteAllText(file + ".tmp", text, Encoding.UTF8);
-            System.IO.File.Move(file + ".tmp", file + c_Extension);
+            string[] mailboxes = System.IO.Directory.Exists(NamePath(name)) ? System.IO.Directory.GetDirectories(NamePath(name)) : new string[0];
+            foreach (string mailbox in mailboxes)
+            {
+                int id;
+                try
+                {
+                    if (!int.TryParse(Path.GetFileName(mailbox), out id) || !IsRunning(id))
+                    {
+                        // The receiving process is gone, so is its mailbox.
+                        System.IO.Directory.Delete(mailbox, true);
+                        continue;
+                    }
+                    string file = Path.Combine(mailbox, string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        "{0:D20}-{1:N}", DateTime.UtcNow.Ticks, Guid.NewGuid()));
+                    // Written under another name first, so the receiver never reads half a message.
+                    System.IO.File.WriteAllText(file + ".tmp", text, Encoding.UTF8);
+                    System.IO.File.Move(file + ".tmp", file + c_Extension);
+                }
+                catch (IOException ex)
+                {
+                    // Another sender removed the mailbox of a process that ended meanwhile.
+                    s_Logger.Info("Skipping diagnostic mailbox " + mailbox, ex);
+                }
+            }
         }
 
-        private static string MailboxPath(string name)
+        private static bool IsRunning(int id)
+        {
+            try
+            {
+                return !Process.GetProcessById(id).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        private static string NamePath(string name)
         {
             return Path.Combine(Path.GetTempPath(), "GARRETRA.EC.DMR", name);
         }
