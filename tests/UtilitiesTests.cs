@@ -165,6 +165,17 @@ namespace Tests
         }
 
         [Fact]
+        public void GetObjectWalksTheFullNameOfAModelObject()
+        {
+            using (var broker = new Broker(new ProviderDouble()))
+            {
+                var local = (Server)broker.Root.Servers["local"];
+                Assert.Equal("SDS://Servers/local", local.FullName);
+                Assert.Same(local, broker.GetObject(local.FullName));
+            }
+        }
+
+        [Fact]
         public void BrokerNotifiesAMessageSentToItsReceiver()
         {
             using (var broker = new Broker(new ProviderDouble()))
