@@ -26,5 +26,21 @@ namespace Tests
             Assert.False(Dataset.IsValidName("   ", out derivedName));
             Assert.Equal("", derivedName);
         }
+
+        // J23
+        [Theory]
+        [InlineData("report 1.txt", true)]
+        [InlineData("a/b", false)]
+        [InlineData("a\\b", false)]
+        [InlineData("c:d", false)]
+        [InlineData("what?", false)]
+        [InlineData("x*", false)]
+        [InlineData("say \"hi\"", false)]
+        [InlineData("<a>", false)]
+        [InlineData("a|b", false)]
+        public void BaseIsValidNameRefusesPathCharacters(string name, bool valid)
+        {
+            Assert.Equal(valid, Base.IsValidName(name));
+        }
     }
 }
