@@ -1,13 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
 
 namespace GARRETRA.EC.Directory.Metadata
 {
     /// <summary>
-    /// Reads and writes the model's objects on the metadata server.
+    /// Reads and writes the model's objects on the metadata server. What it reads is kept until
+    /// ClearMetadata, so a refresh reads the server again.
     /// </summary>
     public class MetadataManager
     {
+        private readonly Dictionary<string, List<string>> m_Cache = new Dictionary<string, List<string>>();
+
+        private static readonly log4net.ILog s_Logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         public MetadataManager(OMSProvider provider)
         {
             OMSProvider = provider;
@@ -15,9 +24,78 @@ namespace GARRETRA.EC.Directory.Metadata
 
         public OMSProvider OMSProvider { get; private set; }
 
-        public List<string> GetObjects(string typeName, string[] filter) { throw new NotImplementedException("issue 4: MetadataManager.GetObjects"); }
-        public void PutObject(string typeName, string xml) { throw new NotImplementedException("issue 4: MetadataManager.PutObject"); }
-        public void DeleteObject(string typeName, string[] ids) { throw new NotImplementedException("issue 4: MetadataManager.DeleteObject"); }
-        public void ClearMetadata() { throw new NotImplementedException("issue 4: MetadataManager.ClearMetadata"); }
+        /// <summary>
+        /// The objects of a type under the parent the filter names (parent class, parent name, the
+        /// collection's item data, the parent's path), as the XML each model class reads: the servers
+        /// and the top folders under the root, a server's libraries by the server's name, the groups
+        /// with access to an object by its ID, and anything else by the ID of its folder.
+        /// </summary>
+        public List<string> GetObjects(string typeName, string[] filter)
+        {
+            string key = string.Join("|", new[] { typeName }.Concat(filter));
+            lock (m_Cache)
+            {
+                List<string> cached;
+                if (m_Cache.TryGetValue(key, out cached))
+                    return new List<string>(cached);
+            }
+
+            SASOMI.MetadataConnection session = OMSProvider.Session;
+            IEnumerable<string> objects;
+            if (typeName == "Server")
+                objects = session.GetObjects(typeName, null, null);
+            else if (typeName == "Library")
+                objects = session.GetObjects(typeName, "Server", filter[1]);
+            else if (typeName == "Group")
+                objects = session.GetObjects(typeName, null, null).Select(XElement.Parse)
+                    .Select(g => new { Group = g, Access = g.Elements("Access").FirstOrDefault(a => (string)a.Attribute("Object") == filter[2]) })
+                    .Where(g => g.Access != null)
+                    .Select(g => new XElement("Group", g.Group.Elements().Where(e => e.Name != "Access"), new XElement("Access", g.Access.Value)).ToString());
+            else if (filter[0] == "Root")
+                // Top folders carry their path, which children build theirs on.
+                objects = session.GetObjects(typeName, "ParentID", null).Select(XElement.Parse)
+                    .Select(f => { f.SetElementValue("RootPath", "/" + (string)f.Element("Name")); return f.ToString(); });
+            else
+                objects = session.GetObjects(typeName, "ParentID", filter[2]);
+
+            List<string> result = objects.ToList();
+            s_Logger.DebugFormat("GetObjects({0}): {1} objects", key, result.Count);
+            lock (m_Cache)
+                m_Cache[key] = result;
+            return new List<string>(result);
+        }
+
+        /// <summary>
+        /// Stores what a model object's ToXML writes: one with a known ID is updated, any other is
+        /// added with a new ID; an access list sets the listed groups' access to the object.
+        /// </summary>
+        public void PutObject(string typeName, string xml)
+        {
+            XElement obj = XDocument.Parse(xml).Root;
+            XElement accessList = obj.Element("AccessList");
+            if (accessList != null)
+                accessList.Remove();
+            string id = OMSProvider.Session.PutObject(typeName, obj.ToString());
+            if (accessList != null)
+                foreach (XElement identity in accessList.Elements())
+                    OMSProvider.Session.SetAccess((string)identity.Attribute("ID"), id, (string)identity.Attribute("Access"));
+            s_Logger.DebugFormat("PutObject({0}): {1}", typeName, id);
+        }
+
+        public void DeleteObject(string typeName, string[] ids)
+        {
+            foreach (string id in ids)
+            {
+                if (!OMSProvider.Session.DeleteObject(typeName, id))
+                    throw new MetadataException(eErrorCode.MetadataMissing,
+                        string.Format(CultureInfo.InvariantCulture, "No {0} with ID {1} in metadata", typeName, id));
+            }
+        }
+
+        public void ClearMetadata()
+        {
+            lock (m_Cache)
+                m_Cache.Clear();
+        }
     }
 }

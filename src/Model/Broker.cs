@@ -276,6 +276,7 @@ namespace GARRETRA.EC.Directory.Model
                 case "Indicator":
                 case "StMReport":
                 case "BIReport":
+                case "Group":
                     PopulateFromMetadata(collection);
                     break;
                 case "PrivateOlapServer":
@@ -517,6 +518,7 @@ namespace GARRETRA.EC.Directory.Model
                     case "Indicator":
                     case "StMReport":
                     case "BIReport":
+                    case "Group":
                         args = new object[] { xmlStr, collection.Parent };
                         break;
                     default:

@@ -328,9 +328,9 @@ namespace GARRETRA.EC.Directory.Model
                 // An object without an ID returns an empty list.
                 if (m_ID != null)
                 {
-                    // Relationships expresses as properties
+                    // Relationships expresses as properties; Group is the one concrete Identity
                     Collection collection = new Collection("Access",
-                        typeof(Identity), m_ID, this, eNodeType.Branch, true, false);
+                        typeof(Group), m_ID, this, eNodeType.Branch, true, false);
 
                     foreach (Identity id in collection)
                     {
