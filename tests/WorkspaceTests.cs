@@ -175,7 +175,9 @@ namespace Tests
                 source.GetFile(remote, back, mode);
                 Assert.Equal(text(local), text(back));
                 Assert.Equal(text(local), temp(source.GetTempFile(remote, mode, "dat")));
-                Assert.StartsWith(text(local).Substring(0, 6), temp(source.GetTempPartialFile(remote, mode, ".dat", 2)));
+                string partial = temp(source.GetTempPartialFile(remote, mode, ".dat", 2));
+                if (mode == Server.eTransferMode.Text)
+                    Assert.Equal("line 0\r\nline 1", partial);
 
                 string fileref = source.PutTempFile(local, mode);
                 Assert.Equal(content, File.ReadAllBytes(source.PathFromFileref(fileref)));

@@ -458,9 +458,8 @@ namespace GARRETRA.EC.Directory.Model
                     int EOLpos = data.IndexOf("\r\n", 0, System.StringComparison.OrdinalIgnoreCase);
                     // This counts CRLF pairs in the current chunk until nLines is reached. A pair
                     // split across two Reads is not counted.
-                    while (EOLpos != -1 && numLines < nLines)
+                    while (EOLpos != -1 && ++numLines < nLines)
                     {
-                        numLines++;
                         EOLpos = data.IndexOf("\r\n", EOLpos + 2, System.StringComparison.OrdinalIgnoreCase);
                     }
                     if (numLines < nLines)
