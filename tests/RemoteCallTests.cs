@@ -33,12 +33,12 @@ namespace Tests
         [Fact]
         public void WithAProxyCallResultsAndFaultsReachTheHostSerialized()
         {
-            using (var fixture = new DirectoryFixture(false))
+            using (var fixture = new WorkspaceFixture())
             {
                 Host host = new Host();
                 using (var service = new DirectoryService(host.ProxyCall))
                 {
-                    Assert.Null(service.Login(DirectoryFixture.Host, fixture.Port, DirectoryFixture.User, DirectoryFixture.Password));
+                    Assert.Null(service.Login(DirectoryFixture.Host, fixture.Directory.Port, DirectoryFixture.User, DirectoryFixture.Password));
                     XElement login = host.Next();
                     Assert.Equal("Result", login.Name.LocalName);
                     Assert.Equal("Login", (string)login.Attribute("method"));
@@ -54,6 +54,18 @@ namespace Tests
                     Assert.Null(service.GetConnectionProperties());
                     string properties = Property(host.Next(), null);
                     Assert.Contains("<UserID>" + DirectoryFixture.User + "</UserID>", properties);
+
+                    Assert.Null(service.GetUserLibraryName("Workspace Server"));
+                    string userLibrary = Property(host.Next(), null);
+                    Assert.False(string.IsNullOrEmpty(userLibrary));
+
+                    Assert.Null(service.GetLibraries("Workspace Server"));
+                    XElement libraries = host.Next().Element("Array");
+                    Assert.Equal("Library", (string)libraries.Attribute("type"));
+                    Assert.Contains(libraries.Elements("Object"), l => Property(l, "Name") == "Sample Data");
+
+                    Assert.Null(service.GetDatasets("Workspace Server", userLibrary));
+                    Assert.Equal("Dataset", (string)host.Next().Element("Array").Attribute("type"));
 
                     Assert.Null(service.GetLibraries("no such server"));
                     XElement fault = host.Next();

@@ -419,6 +419,7 @@ namespace GARRETRA.EC.Directory.Model
           ws.Dispose();
 
         m_ServerState.Disconnect();
+        m_Broker.FireStateChange(this);
         ReleasePool();
       }
     }
@@ -701,6 +702,7 @@ namespace GARRETRA.EC.Directory.Model
       if (!this.IsConnected)
       {
         m_ServerState.Initialize(iws);
+        m_Broker.FireStateChange(this);
       }
 
       GARRETRAWorkspace ws = new GARRETRAWorkspace(iws, priority, this);
