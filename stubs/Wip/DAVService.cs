@@ -21,13 +21,14 @@ namespace WIP
         private readonly Thread m_Thread;
 
         /// <summary>
-        /// Starts answering at http://127.0.0.1:port/DAVService/ over the given folder.
+        /// Starts answering at http://127.0.0.1:port/DAVService/ (Url; also by the name localhost) over the given folder.
         /// </summary>
         public DAVService(string rootFolder, int port)
         {
             m_Root = Path.GetFullPath(rootFolder);
             Url = string.Format("http://127.0.0.1:{0}/DAVService/", port);
             m_Listener.Prefixes.Add(Url);
+            m_Listener.Prefixes.Add(Url.Replace("127.0.0.1", "localhost"));
             m_Listener.Start();
             m_Thread = new Thread(Serve) { IsBackground = true };
             m_Thread.Start();
