@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -93,13 +94,24 @@ namespace Tests
             get { return XElement.Load(RepositoryPath); }
         }
 
+        private static readonly HashSet<int> s_HandedOut = new HashSet<int>();
+
+        /// <summary>
+        /// A free port never handed out before in this process: a port is free again once its probe
+        /// closes, and two servers of one fixture at the same port would share one stand-in.
+        /// </summary>
         public static int FreePort()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            lock (s_HandedOut)
+                while (true)
+                {
+                    TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                    listener.Start();
+                    int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    listener.Stop();
+                    if (s_HandedOut.Add(port))
+                        return port;
+                }
         }
 
         public void Dispose()
