@@ -1,6 +1,5 @@
 // Stand-in for the metadata server (namespace SASOMI): an in-process server over a repository file.
-// Contract shared by the metadata code (issue 4 fills it in) and the object manager stand-in (issue 5
-// calls it); members may be added, these signatures stay.
+// OMSProvider signs in to it by host:port; the object manager stand-in checks workspace logins with it.
 //
 // The repository file is plain XML, saved after every change:
 //   <Repository Name="..." Id="..." DefaultServer="...">
