@@ -235,6 +235,10 @@ namespace Tests
                 Assert.False(lib1.IsReadOnly);
                 Assert.Equal(new[] { "CLASS", "CLASSV" }, lib1.BoundDatasets.Cast<BoundDataset>().Select(d => d.Name));
                 Assert.True(((BoundDataset)lib1.BoundDatasets["CLASS"]).IsIndexed);
+                WriteClass(Path.Combine(standIn.RootFolder, "PROD.SALES.LIB3"));
+                File.WriteAllText(Path.Combine(standIn.RootFolder, "PROD.SALES.LIB3", "SASBOUND"), "");
+                sales.Refresh();
+                Assert.NotNull(sales.BoundLibraries["LIB3"]);
 
                 Assert.Equal(Server.eFileSystem.MVS, server.FileSystem);
                 Folder top = server.Folder;

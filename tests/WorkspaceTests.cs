@@ -151,6 +151,63 @@ namespace Tests
             }
         }
 
+        // J8, J9: Refresh lists the server again, also inside CreateFile
+        [Fact]
+        public void RefreshReadsTheServerAgain()
+        {
+            using (var fx = new WorkspaceFixture())
+            {
+                string root = fx.StandIn("Workspace Server").RootFolder;
+                Folder top = fx["Workspace Server"].Folder;
+                Assert.Null(top.Files["late.txt"]);
+                File.WriteAllText(Path.Combine(root, "late.txt"), "x");
+                top.Refresh();
+                Assert.NotNull(top.Files["late.txt"]);
+                Assert.NotNull(top.CreateFile("a.txt"));
+                Assert.NotNull(top.CreateFile("b.txt"));
+            }
+        }
+
+        // J9: a second rename starts from the name the first one gave
+        [Fact]
+        public void RenamingTwiceRenamesFromTheLastName()
+        {
+            using (var fx = new WorkspaceFixture())
+            {
+                string root = fx.StandIn("Workspace Server").RootFolder;
+                Directory.CreateDirectory(Path.Combine(root, "a"));
+                File.WriteAllText(Path.Combine(root, "jan.txt"), "x");
+                Folder top = fx["Workspace Server"].Folder;
+                Base file = (Base)top.Files["jan.txt"], folder = (Base)top.Folders["a"];
+                foreach (string name in new[] { "1", "2" })
+                {
+                    file.Name = name + ".txt";
+                    file.Update();
+                    folder.Name = name;
+                    folder.Update();
+                }
+                Assert.True(File.Exists(Path.Combine(root, "2.txt")));
+                Assert.True(Directory.Exists(Path.Combine(root, "2")));
+            }
+        }
+
+        // J9: a renamed folder works on its new path
+        [Fact]
+        public void RenamedFolderTakesItsNewPath()
+        {
+            using (var fx = new WorkspaceFixture())
+            {
+                string root = fx.StandIn("Workspace Server").RootFolder;
+                Directory.CreateDirectory(Path.Combine(root, "old"));
+                var folder = (Folder)fx["Workspace Server"].Folder.Folders["old"];
+                folder.Name = "new";
+                folder.Update();
+                Assert.Equal(Path.Combine(root, "new"), folder.Path);
+                Assert.NotNull(folder.CreateFile("f.txt"));
+                Assert.True(File.Exists(Path.Combine(root, "new", "f.txt")));
+            }
+        }
+
         // J10
         [Theory]
         [InlineData(Server.eTransferMode.Binary)]

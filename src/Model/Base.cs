@@ -203,7 +203,7 @@ namespace GARRETRA.EC.Directory.Model
         #region Abstract/Virtual methods/properties
 
         virtual public Collection GetDeferredCollection(Type type) { return null; }
-        virtual public void Update() {}
+        virtual public void Update() { m_OriginalName = m_Name; }
         virtual public string ToXML()
         {
             return null;

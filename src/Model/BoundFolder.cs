@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using GARRETRA;
+using GARRETRA.EC.Utilities;
 
 namespace GARRETRA.EC.Directory.Model 
 {
@@ -37,6 +38,9 @@ namespace GARRETRA.EC.Directory.Model
         /// </summary>
         public override void Refresh ()
         {
+            GARRETRAWorkspace ws = m_Server.GetWorkspace(ePriority.High);
+            ws.FileService.Clear();
+            m_Server.ReturnWorkspace(ws);
             m_Folders       = null;
             m_Libraries     = null;
 

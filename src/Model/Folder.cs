@@ -103,6 +103,7 @@ namespace GARRETRA.EC.Directory.Model
             {
                 string parentPath = ((Folder)m_Parent).Path;
                 ws.FileService.RenameFolder(MakePath(parentPath, m_OriginalName), MakePath(parentPath, m_Name));
+                m_Path = MakePath(parentPath, m_Name);
                 base.Update();
             }
             finally
@@ -115,6 +116,9 @@ namespace GARRETRA.EC.Directory.Model
         {
             // Clearing first and then reading the properties forces both collections to be
             // recreated.
+            GARRETRAWorkspace ws = Server.GetWorkspace(ePriority.High);
+            ws.FileService.Clear();
+            Server.ReturnWorkspace(ws);
             m_Folders = null;
             m_Files = null;
             m_Folders = Folders;
