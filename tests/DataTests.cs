@@ -137,6 +137,55 @@ namespace Tests
             }
         }
 
+        // J5: a library that fails to assign hands its workspace back, so the session and its librefs stay
+        [Fact]
+        public void FailedAssignmentReturnsTheWorkspace()
+        {
+            using (var fx = new WorkspaceFixture(Lib("Sales", "SALES", "sales", Library.eAssignMode.Client),
+                Lib("Missing", "MISSING", "nowhere", Library.eAssignMode.Client)))
+            {
+                string root = fx.StandIn("Workspace Server").RootFolder;
+                WriteClass(Path.Combine(root, "sales"));
+                Server server = fx["Workspace Server"];
+                var table = (Dataset)((Library)server.Libraries["Sales"]).Datasets["CLASS"];
+                GARRETRAWorkspace ws = server.GetWorkspace();
+                table.Library.Unassign(ws);
+                server.ReturnWorkspace(ws);
+                Directory.Delete(Path.Combine(root, "sales"), true);
+
+                Assert.Equal(eErrorCode.InvalidLibrarySpec, Assert.Throws<SDSException>(() => table.Columns).ErrorCode);
+                var missing = (Library)server.Libraries["Missing"];
+                Assert.Equal(eErrorCode.InvalidLibrarySpec, Assert.Throws<SDSException>(() => missing.Datasets).ErrorCode);
+                Assert.Same(ws, server.GetWorkspace());
+            }
+        }
+
+        // J6: the META engine assigns the library that metadata defines
+        [Fact]
+        public void MetadataEngineLibrariesAssign()
+        {
+            using (var fx = new WorkspaceFixture(Lib("Meta", "METALIB", "sales", Library.eAssignMode.MLEShowAll),
+                Lib("Unknown", "UNKNOWN", "", Library.eAssignMode.MLEShowDefined)))
+            {
+                WriteClass(Path.Combine(fx.StandIn("Workspace Server").RootFolder, "sales"));
+                Server server = fx["Workspace Server"];
+                var meta = (Library)server.Libraries["Meta"];
+                Assert.Equal(new[] { "CLASS", "CLASSV" }, meta.Datasets.Cast<Dataset>().Select(d => d.Name).OrderBy(n => n));
+                GARRETRAWorkspace ws = server.GetWorkspace();
+                try
+                {
+                    Assert.True(meta.IsAssigned(ws));
+                    var unknown = (Library)server.Libraries["Unknown"];
+                    fx.Broker.DeleteObject(unknown);
+                    Assert.Equal(eErrorCode.InvalidLibrarySpec, Assert.Throws<SDSException>(() => unknown.Assign(ws)).ErrorCode);
+                }
+                finally
+                {
+                    server.ReturnWorkspace(ws);
+                }
+            }
+        }
+
         [Fact]
         public void LibnameStatements()
         {
@@ -174,10 +223,10 @@ namespace Tests
                 string root = fx.StandIn("Workspace Server").RootFolder;
                 Server server = fx["Workspace Server"];
                 GARRETRAWorkspace ws = server.GetWorkspace();
-                ws.FlushLog();
                 ws.Submit("%let color = blue;\nlibname bad '/no/such/folder';\ndata x; run;");
                 Assert.True(ws.FlushLog());
                 string[] log = ws.GetLog().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(4, log.Length);
                 Assert.StartsWith("s11 ", log[0]);
                 Assert.Contains("s 3     data x; run;", log);
                 Assert.Contains(log, l => l.StartsWith("e ERROR: Library BAD does not exist", StringComparison.Ordinal));

@@ -222,7 +222,15 @@ namespace GARRETRA.EC.Directory.Model
             OleDbConnection oleConn = new OleDbConnection("Provider=garretra.iomprovider.1; GARRETRA Workspace ID=" + ws.ID);
             Library library = m_Parent as Library;
             // The library must be assigned in this workspace before its columns can be queried.
-            library.Assign(ws);
+            try
+            {
+                library.Assign(ws);
+            }
+            catch
+            {
+                Server.ReturnWorkspace(ws);
+                throw;
+            }
             try
             {
                 oleConn.Open(); // only connection needed as we are only pulling metadata

@@ -53,12 +53,13 @@ namespace GARRETRA.EC.Directory.Model
         #region Public Methods
 
         /// <summary>
-        /// Clears the previous log before submitting, so the log gathered afterwards holds only
-        /// this submission's lines.
+        /// Drains and clears the previous log before submitting, so the log gathered afterwards
+        /// holds only this submission's lines.
         /// </summary>
         public void Submit(string garretraCode)
         {
             Util.CheckThread();
+            FlushLog();
             ClearLog();
             // Log line numbering restarts for each submission.
             m_LS.ResetLogLineNumbers();

@@ -898,9 +898,16 @@ namespace GARRETRA.EC.Directory.Model
             // line.
             var ws = ((Server)m_Parent).GetWorkspace();
 
-            // Throws before the try, so an assignment failure skips the finally. The workspace is
-            // then not returned.
-            Assign(ws);
+            // An assignment failure returns the workspace before its error goes on unchanged.
+            try
+            {
+                Assign(ws);
+            }
+            catch
+            {
+                ((Server)m_Parent).ReturnWorkspace(ws);
+                throw;
+            }
 
             var connection = new System.Data.OleDb.OleDbConnection(
                 "Provider=garretra.iomprovider.1; GARRETRA Workspace ID=" + ws.ID);

@@ -113,6 +113,20 @@ namespace SASOMI
                 return s_Servers.Values.Any(s => s.m_OneTimePasswords.Remove(new KeyValuePair<string, string>(userid, password)));
         }
 
+        /// <summary>
+        /// The Path of the library named so in a started server's repository (any, when the
+        /// repository name is null), deployed to that workspace server (any, when null); null when
+        /// there is none: what a metadata library engine assigns.
+        /// </summary>
+        public static string FindLibraryPath(string repository, string library, string server)
+        {
+            lock (s_Sync)
+                return s_Servers.Values.Where(s => repository == null || Same((string)s.Repository.Attribute("Name"), repository))
+                    .SelectMany(s => s.Repository.Elements("Library"))
+                    .Where(l => Same((string)l.Element("Name"), library) && (server == null || Same((string)l.Element("Server"), server)))
+                    .Select(l => (string)l.Element("Path")).FirstOrDefault();
+        }
+
         /// <summary>Signs a user in; a wrong user id or password is refused.</summary>
         public MetadataConnection Connect(string userid, string password)
         {

@@ -33,6 +33,8 @@ namespace GARRETRA
         /// <summary>
         /// Assigns a libref to one folder, or to several ("('a' 'b')") as concatenated levels. Every
         /// folder must exist; ACCESS=READONLY, or a bound library marked read-only, makes it read-only.
+        /// The META engine takes the path of the library that LIBURI names (by @Name and server
+        /// context) in the metadata stand-in's repository that REPNAME names.
         /// </summary>
         public ILibref AssignLibref(string name, string engine, string physicalName, string options)
         {
@@ -40,7 +42,16 @@ namespace GARRETRA
             if (name == null || !Regex.IsMatch(name, "^[A-Za-z_][A-Za-z0-9_]{0,7}$"))
                 throw LocalWorkspaceServer.Error(LocalWorkspaceServer.E_LIBRARYSPEC, "The libref {0} is not a valid name.", name);
             engine = string.IsNullOrEmpty(engine) ? "BASE" : engine.ToUpperInvariant();
-            if (engine != "BASE" && engine != "V9")
+            if (engine == "META")
+            {
+                Match uri = Regex.Match(options ?? string.Empty, @"LIBURI=""[^""\[]*\[@Name='([^']*)'\](?:\[DeployedComponents/ServerContext\[@Name='([^']*)'\]\])?");
+                Match repository = Regex.Match(options ?? string.Empty, @"REPNAME='([^']*)'");
+                physicalName = !uri.Success ? null : SASOMI.MetadataServer.FindLibraryPath(repository.Success ? repository.Groups[1].Value : null,
+                    uri.Groups[1].Value, uri.Groups[2].Success ? uri.Groups[2].Value : null);
+                if (physicalName == null)
+                    throw LocalWorkspaceServer.Error(LocalWorkspaceServer.E_LIBRARYSPEC, "The library {0} is not defined in metadata.", uri.Groups[1].Value);
+            }
+            else if (engine != "BASE" && engine != "V9")
                 throw LocalWorkspaceServer.Error(LocalWorkspaceServer.E_LIBRARYSPEC, "The engine {0} is not available.", engine);
 
             string spec = (physicalName ?? string.Empty).Trim().TrimStart('(').TrimEnd(')').Trim();
