@@ -20,7 +20,7 @@ namespace Tests
         }
 
         /// <summary>Saves a new project with the given bytes in the folder, as a host does.</summary>
-        private static void SaveProject(DirectoryFixture fx, OMFolder folder, string name, byte[] bytes)
+        private static EGProject SaveProject(DirectoryFixture fx, OMFolder folder, string name, byte[] bytes)
         {
             string contentPath = Path.Combine(fx.Folder, name);
             File.WriteAllBytes(contentPath, bytes);
@@ -29,6 +29,7 @@ namespace Tests
             project.Location = folder;
             project.ContentPath = contentPath;
             project.Update();
+            return project;
         }
 
         private static EGProject Reread(OMFolder folder, string name)
@@ -72,6 +73,22 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void SavedProjectStaysOneObjectInMetadata()
+        {
+            using (var fx = new DirectoryFixture())
+            using (var store = new ContentStore("File"))
+            {
+                store.Register(fx.Server);
+                EGProject project = SaveProject(fx, (OMFolder)SharedData(fx).OMFolders["Projects"], "a.egp", new byte[] { 1 });
+                project.Update();
+                project.Name = "b.egp";
+                project.Update();
+                Assert.Equal(new[] { "b.egp" }, fx.Saved.Elements("EGProject").Select(e => (string)e.Element("Name")).Where(n => n.EndsWith(".egp")));
+                Assert.True(File.Exists(store[c_Projects + "/b.egp(Project.EG)"]));
+            }
+        }
+
         [Theory]
         [InlineData("File")]
         [InlineData("DAV")]
@@ -93,7 +110,6 @@ namespace Tests
                 Assert.False(Directory.Exists(store["/Shared Data/" + name]));
                 Assert.Equal(new byte[] { 7 }, File.ReadAllBytes(store["/Shared Data/Plans 2024/Plan.egp(Project.EG)"]));
 
-                fx.Broker.DeleteObject(Reread(folder, "Plan.egp"));
                 fx.Broker.DeleteObject(folder);
                 Assert.False(Directory.Exists(store["/Shared Data/Plans 2024"]));
                 parent.Refresh();

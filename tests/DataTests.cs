@@ -160,6 +160,24 @@ namespace Tests
             }
         }
 
+        // J15: a client-assigned library saved in metadata is listed and read in a new session
+        [Fact]
+        public void SavedLibraryKeepsItsAssignMode()
+        {
+            using (var fx = new WorkspaceFixture())
+            {
+                WriteClass(Path.Combine(fx.StandIn("Workspace Server").RootFolder, "sales"));
+                var added = (Library)fx.Broker.NewObject(typeof(Library));
+                added.Name = "Sales";
+                added.Libref = "SALES";
+                added.Path = "sales";
+                added.ServerName = "Workspace Server";
+                added.AssignMode = Library.eAssignMode.Client;
+                added.Update();
+                Assert.Equal(2, fx.Directory.Service.GetDatasets("Workspace Server", "Sales").Count());
+            }
+        }
+
         // J6: the META engine assigns the library that metadata defines
         [Fact]
         public void MetadataEngineLibrariesAssign()

@@ -372,7 +372,6 @@ namespace Tests
                 // The folder saves the access list it read.
                 viewers.WriteAccess = true;
                 projects.Update();
-                fx.Broker.Refresh();
                 Group reread = Folder(fx.Broker, "Shared Data", "Projects").AccessList.OfType<Group>().Single(g => g.Name == "Viewers");
                 Assert.True(reread.WriteAccess);
                 Assert.Equal("Read only", reread.Description);
@@ -388,6 +387,11 @@ namespace Tests
                 Action.Clear();
                 try
                 {
+                    // The repository defines no action: lockdown is off and everything is allowed.
+                    Assert.False(Action.AuthorizationEnabled);
+                    Assert.Null(Action.AllActions);
+                    Assert.True(Action.IsAuthorized(Action.eProgID.AllowPublishing));
+
                     Action action = (Action)fx.Broker.NewObject(typeof(Action));
                     action.Name = "Publish";
                     action.Description = "Publishing";
@@ -396,11 +400,6 @@ namespace Tests
                     Assert.Equal("Feature", (string)saved.Element("Type"));
                     Assert.False(string.IsNullOrEmpty((string)saved.Element("ID")));
 
-                    // No action definition read: lockdown is off and everything is allowed.
-                    Assert.False(Action.AuthorizationEnabled);
-                    Assert.Null(Action.AllActions);
-                    Assert.True(Action.IsAuthorized(Action.eProgID.AllowPublishing));
-
                     new Action("<Action><Name>Publish</Name><ProgID>AllowPublishing</ProgID><Type>Task</Type><Authorized>false</Authorized></Action>", fx.Broker.Root);
                     Assert.True(Action.AuthorizationEnabled);
                     Assert.False(Action.IsAuthorized(Action.eProgID.AllowPublishing));
@@ -408,6 +407,31 @@ namespace Tests
                     Assert.False(Action.AllActions["allowpublishing"]);
                     Action.Clear();
                     Assert.True(Action.IsAuthorized(Action.eProgID.AllowPublishing));
+                }
+                finally
+                {
+                    Action.Clear();
+                }
+            }
+        }
+
+        // J20: lockdown loads the repository's actions for the broker's software component
+        [Theory]
+        [InlineData(null, true)]
+        [InlineData("Other", false)]
+        public void LockdownLoadsTheRepositoryActions(string component, bool enabled)
+        {
+            Func<string, bool, XElement> action = (progID, authorized) => new XElement("Action", new XElement("ID", "A5TEST01." + progID),
+                new XElement("Name", progID), new XElement("ProgID", progID), new XElement("Type", "Task"), new XElement("Authorized", authorized));
+            using (var fx = new DirectoryFixture(action("AllowPublishing", false), action("CreateModifyGARRETRAProgram", true)))
+            {
+                fx.Broker.SoftwareComponent = component;
+                Action.Clear();
+                try
+                {
+                    Assert.Equal(enabled, Action.AuthorizationEnabled);
+                    Assert.Equal(enabled, !Action.IsAuthorized(Action.eProgID.AllowPublishing));
+                    Assert.True(Action.IsAuthorized(Action.eProgID.CreateModifyGARRETRAProgram));
                 }
                 finally
                 {

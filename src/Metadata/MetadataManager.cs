@@ -9,7 +9,7 @@ namespace GARRETRA.EC.Directory.Metadata
 {
     /// <summary>
     /// Reads and writes the model's objects on the metadata server. What it reads is kept until
-    /// ClearMetadata, so a refresh reads the server again.
+    /// ClearMetadata, which a refresh and each write call, so the server is read again.
     /// </summary>
     public class MetadataManager
     {
@@ -28,7 +28,8 @@ namespace GARRETRA.EC.Directory.Metadata
         /// The objects of a type under the parent the filter names (parent class, parent name, the
         /// collection's item data, the parent's path), as the XML each model class reads: the servers
         /// and the top folders under the root, a server's libraries by the server's name, the groups
-        /// with access to an object by its ID, and anything else by the ID of its folder.
+        /// with access to an object by its ID, the actions of the software component the item data
+        /// names, and anything else by the ID of its folder.
         /// </summary>
         public List<string> GetObjects(string typeName, string[] filter)
         {
@@ -46,6 +47,8 @@ namespace GARRETRA.EC.Directory.Metadata
                 objects = session.GetObjects(typeName, null, null);
             else if (typeName == "Library")
                 objects = session.GetObjects(typeName, "Server", filter[1]);
+            else if (typeName == "Action")
+                objects = session.GetObjects(typeName, "SoftwareComponent", filter[2]);
             else if (typeName == "Group")
                 objects = session.GetObjects(typeName, null, null).Select(XElement.Parse)
                     .Select(g => new { Group = g, Access = g.Elements("Access").FirstOrDefault(a => (string)a.Attribute("Object") == filter[2]) })
@@ -67,9 +70,10 @@ namespace GARRETRA.EC.Directory.Metadata
 
         /// <summary>
         /// Stores what a model object's ToXML writes: one with a known ID is updated, any other is
-        /// added with a new ID; an access list sets the listed groups' access to the object.
+        /// added with a new ID; an access list sets the listed groups' access to the object. Returns
+        /// the object's ID; what was read before is dropped.
         /// </summary>
-        public void PutObject(string typeName, string xml)
+        public string PutObject(string typeName, string xml)
         {
             XElement obj = XDocument.Parse(xml).Root;
             XElement accessList = obj.Element("AccessList");
@@ -80,6 +84,8 @@ namespace GARRETRA.EC.Directory.Metadata
                 foreach (XElement identity in accessList.Elements())
                     OMSProvider.Session.SetAccess((string)identity.Attribute("ID"), id, (string)identity.Attribute("Access"));
             s_Logger.DebugFormat("PutObject({0}): {1}", typeName, id);
+            ClearMetadata();
+            return id;
         }
 
         public void DeleteObject(string typeName, string[] ids)
@@ -90,6 +96,7 @@ namespace GARRETRA.EC.Directory.Metadata
                     throw new MetadataException(eErrorCode.MetadataMissing,
                         string.Format(CultureInfo.InvariantCulture, "No {0} with ID {1} in metadata", typeName, id));
             }
+            ClearMetadata();
         }
 
         public void ClearMetadata()

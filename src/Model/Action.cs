@@ -30,6 +30,11 @@ namespace GARRETRA.EC.Directory.Model
         private static eState s_Status = eState.Uninitialized;
 
         /**
+         * The broker that signed in last; Init loads its repository's actions.
+        */
+        internal static Broker s_Broker;
+
+        /**
          * Here are some known task ids.
         */
         public enum eProgID
@@ -266,8 +271,7 @@ namespace GARRETRA.EC.Directory.Model
             {
                 lock(s_SyncRoot)
                 {
-                    // Init does nothing, so without an Action having been built the state stays
-                    // Uninitialized and every check calls it again.
+                    // Init loads the actions once; Clear makes the next check load them again.
                     if (s_Status == eState.Uninitialized) 
                     {
                         Init();
@@ -305,6 +309,11 @@ namespace GARRETRA.EC.Directory.Model
 
         private static void Init()
         {
+            // Each action of the broker's software component is built by the constructor, which
+            // fills the map and turns lockdown on; when the repository returns none, it is off.
+            new Collection(Strings.Actions, typeof(Action), s_Broker.SoftwareComponent, s_Broker.Root, eNodeType.Branch, true, false);
+            if (s_Status == eState.Uninitialized)
+                s_Status = eState.Disabled;
         }
         #endregion Private Methods
     }

@@ -100,6 +100,7 @@ namespace GARRETRA.EC.Directory.Model
             {
                 m_MM = new MetadataManager((OMSProvider)provider);
                 m_AuthMgr = new AuthenticationManager(((OMSProvider)provider));
+                Action.s_Broker = this;
             }
             s_Logger.Debug("Leave: Broker(provider) ctor");
         }
@@ -243,9 +244,9 @@ namespace GARRETRA.EC.Directory.Model
             ea.Action = WorkspaceTimeoutEventArgs.eActions.Abandon;
         }
 
-        internal void PutObject(Type type, string xml)
+        internal string PutObject(Type type, string xml)
         {
-            m_MM.PutObject(type.Name, xml);
+            return m_MM.PutObject(type.Name, xml);
         }
 
         // Method uses the metadata contracts to get the details of the collection contents.
@@ -277,6 +278,7 @@ namespace GARRETRA.EC.Directory.Model
                 case "StMReport":
                 case "BIReport":
                 case "Group":
+                case "Action":
                     PopulateFromMetadata(collection);
                     break;
                 case "PrivateOlapServer":
@@ -519,6 +521,7 @@ namespace GARRETRA.EC.Directory.Model
                     case "StMReport":
                     case "BIReport":
                     case "Group":
+                    case "Action":
                         args = new object[] { xmlStr, collection.Parent };
                         break;
                     default:

@@ -86,8 +86,8 @@ namespace GARRETRA.EC.Directory.Model
             if (System.IO.Directory.Exists(path))
             {
                 s_Logger.InfoFormat("Deleting folder: path = \"{0}\"", path);
-                // The non-recursive overload throws if the folder is not empty.
-                System.IO.Directory.Delete(path);
+                // The folder goes with what it holds.
+                System.IO.Directory.Delete(path, true);
             }
             else
             {

@@ -345,6 +345,7 @@ namespace GARRETRA.EC.Directory.Model
             xml.WriteElementString("DBSchema", m_DBSchema);
             xml.WriteElementString("IsWebDAV", m_fWebDAV.ToString());
             xml.WriteElementString("LoginMode", Convert.ToInt32(m_LoginMode, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+            xml.WriteElementString("AssignMode", Convert.ToInt32(m_AssignMode, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
             // "DEFAULT" is stored as an empty engine value.
             xml.WriteElementString("Engine", m_Engine == "DEFAULT" ? "" : m_Engine);
             xml.WriteElementString("Libref", m_Libref);

@@ -163,7 +163,7 @@ namespace GARRETRA.EC.Directory.Model
             }
             
             // Try to save metadata for this object
-            Broker.PutObject(GetType(), ToXML());
+            m_ID = Broker.PutObject(GetType(), ToXML());
 
             // Put the content
             try

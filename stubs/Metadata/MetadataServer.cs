@@ -8,7 +8,8 @@
 //     objects, each an element named by its type with child elements (ID, Name, ParentID, ...):
 //     <Server>, <Library> (child Server names its server), <OMFolder> (empty ParentID: a top folder),
 //     <EGProject>, <Report>, <StoredProcess>, <OMDataset>, <InformationMap>, ... (ParentID: their folder),
-//     <Group> with <Access Object="objectID">R|W|RW</Access> children, <Action>
+//     <Group> with <Access Object="objectID">R|W|RW</Access> children,
+//     <Action> (Name, ProgID, Type, Authorized, Category; SoftwareComponent: the component it is for)
 //   </Repository>
 using System;
 using System.Collections.Generic;
@@ -297,8 +298,8 @@ namespace SASOMI
         }
 
         /// <summary>
-        /// Stores an object: one with a known ID is updated, element by element; any other is added
-        /// with a new ID. Returns the ID.
+        /// Stores an object: one with a known ID is updated, element by element (an empty element
+        /// removes the value); any other is added with a new ID. Returns the ID.
         /// </summary>
         public string PutObject(string type, string xml)
         {
@@ -315,7 +316,8 @@ namespace SASOMI
                 foreach (XElement child in incoming.Elements().Where(c => c.Name != "ID").ToList())
                 {
                     stored.Elements(child.Name).Remove();
-                    stored.Add(new XElement(child));
+                    if (child.HasElements || child.Value.Length > 0)
+                        stored.Add(new XElement(child));
                 }
                 stored.SetElementValue("ModifyDate", now);
                 m_Server.Save();
