@@ -103,7 +103,7 @@ namespace GARRETRA.EC.Directory.Model
             {
                 string parentPath = ((Folder)m_Parent).Path;
                 ws.FileService.RenameFolder(MakePath(parentPath, m_OriginalName), MakePath(parentPath, m_Name));
-                m_Path = MakePath(parentPath, m_Name);
+                m_Path = ws.FileService.MakePath(parentPath, m_Name);
                 base.Update();
             }
             finally
