@@ -415,7 +415,7 @@ namespace Tests
             }
         }
 
-        // J20: lockdown loads the repository's actions for the broker's software component
+        // J20: lockdown loads the repository's actions of the signed-in broker's software component
         [Theory]
         [InlineData(null, true)]
         [InlineData("Other", false)]
@@ -423,15 +423,25 @@ namespace Tests
         {
             Func<string, bool, XElement> action = (progID, authorized) => new XElement("Action", new XElement("ID", "A5TEST01." + progID),
                 new XElement("Name", progID), new XElement("ProgID", progID), new XElement("Type", "Task"), new XElement("Authorized", authorized));
-            using (var fx = new DirectoryFixture(action("AllowPublishing", false), action("CreateModifyGARRETRAProgram", true)))
+            using (var fx = new DirectoryFixture(false, action("AllowPublishing", false), action("CreateModifyGARRETRAProgram", true)))
             {
-                fx.Broker.SoftwareComponent = component;
                 Action.Clear();
                 try
                 {
+                    // Nobody signed in: off, and the first check after the sign-in loads.
+                    Assert.False(Action.AuthorizationEnabled);
+                    Assert.Null(Action.AllActions);
+                    fx.Service.Login(DirectoryFixture.Host, fx.Port, DirectoryFixture.User, DirectoryFixture.Password);
+                    fx.Broker.SoftwareComponent = component;
                     Assert.Equal(enabled, Action.AuthorizationEnabled);
                     Assert.Equal(enabled, !Action.IsAuthorized(Action.eProgID.AllowPublishing));
                     Assert.True(Action.IsAuthorized(Action.eProgID.CreateModifyGARRETRAProgram));
+
+                    // After sign-out it is as before any sign-in.
+                    fx.Service.Dispose();
+                    Action.Clear();
+                    Assert.False(Action.AuthorizationEnabled);
+                    Assert.Null(Action.AllActions);
                 }
                 finally
                 {

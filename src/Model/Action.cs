@@ -30,7 +30,8 @@ namespace GARRETRA.EC.Directory.Model
         private static eState s_Status = eState.Uninitialized;
 
         /**
-         * The broker that signed in last; Init loads its repository's actions.
+         * The broker that signed in last; its Dispose sets it back to null. Init loads its
+         * repository's actions.
         */
         internal static Broker s_Broker;
 
@@ -311,6 +312,9 @@ namespace GARRETRA.EC.Directory.Model
         {
             // Each action of the broker's software component is built by the constructor, which
             // fills the map and turns lockdown on; when the repository returns none, it is off.
+            // With no signed-in broker nothing loads and the state stays Uninitialized, so the
+            // check answers off and the first check after the next sign-in loads.
+            if (s_Broker == null) return;
             new Collection(Strings.Actions, typeof(Action), s_Broker.SoftwareComponent, s_Broker.Root, eNodeType.Branch, true, false);
             if (s_Status == eState.Uninitialized)
                 s_Status = eState.Disabled;

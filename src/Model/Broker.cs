@@ -435,6 +435,7 @@ namespace GARRETRA.EC.Directory.Model
             // Managed members are touched only on the explicit Dispose path.
             if (!disposing) return;
             m_Root.Dispose();
+            if (Action.s_Broker == this) Action.s_Broker = null;
             if (m_MM!=null && m_MM.OMSProvider != null)
             {
                 if (m_MM.OMSProvider.IsConnected)
