@@ -253,7 +253,7 @@ namespace GARRETRA.EC.Directory
                 throw new ArgumentOutOfRangeException("xml", "XML cannot be null or empty.");
             }
 
-            // One Search is created per service and reused; the results handler is attached only
+            // One Search is created per sign-in and reused; the results handler is attached only
             // on creation, so repeated searches never raise SearchResultsReady twice.
             if (m_Search == null)
             {
@@ -474,10 +474,11 @@ namespace GARRETRA.EC.Directory
                 (string)null);
 
             // The old broker is disposed before the new one replaces it, so its events stop
-            // reaching this service.
+            // reaching this service; the search made with it goes too.
             if (m_Broker != null)
             {
                 m_Broker.Dispose();
+                DropSearch();
             }
             m_Broker = new Broker(omsp);
             m_Broker.AuthenticationManager.LoginRequired += OnLoginRequired;
@@ -512,6 +513,7 @@ namespace GARRETRA.EC.Directory
             if (m_Broker != null)
             {
                 m_Broker.Dispose();
+                DropSearch();
             }
 
             m_Broker = new Broker(prov);
@@ -567,8 +569,12 @@ namespace GARRETRA.EC.Directory
             // opens runs as the impersonated user and not as the trust user.
             omsp.Impersonate(user);
 
-            // Unlike Login and LoginWith, any previous broker is replaced here without being
-            // disposed.
+            // As in Login and LoginWith, any previous broker and its search are disposed first.
+            if (m_Broker != null)
+            {
+                m_Broker.Dispose();
+                DropSearch();
+            }
             m_Broker = new Broker(omsp);
             m_Broker.AuthenticationManager.LoginRequired += OnLoginRequired;
             m_Broker.WorkspaceTimeout += OnWorkspaceTimeout;
@@ -720,6 +726,18 @@ namespace GARRETRA.EC.Directory
         private CommentManager GetCommentManager(object arg)
         {
             return new CommentManager(m_Broker);
+        }
+
+        /// <summary>
+        /// The search holds the broker it was made with; the next Search makes one with the new broker.
+        /// </summary>
+        private void DropSearch()
+        {
+            if (m_Search != null)
+            {
+                m_Search.Dispose();
+                m_Search = null;
+            }
         }
         #endregion
     }

@@ -233,8 +233,8 @@ namespace GARRETRA.EC.Directory
                      * Object exists, so let's update it.
                     */
                     id = objectDfn.SelectSingleNode("*/ID").FirstChild.Value;
-                    // The ID is appended after the existing children, not put first, so stored
-                    // objects may differ in element order.
+                    // The stored ID replaces any the object carried and is appended after the
+                    // other children, not put first, so stored objects may differ in element order.
                     xmlStr = AddID(xmlStr, id);
                     objMap[id] = xmlStr;
                     m_fModified = true;
@@ -246,7 +246,7 @@ namespace GARRETRA.EC.Directory
             // already inside InnerXml stays alongside it.
             id = Guid.NewGuid().ToString("N");
             string serialized = string.Format(CultureInfo.InvariantCulture,
-                "<{0}><ID>{1}</ID>{2}</{0}>", typeName, id, xDoc.FirstChild.InnerXml);
+                "<{0}><ID>{1}</ID>{2}</{0}>", typeName, id, xDoc.DocumentElement.InnerXml);
 
 
             objMap.Add(id, serialized);
@@ -311,7 +311,7 @@ namespace GARRETRA.EC.Directory
 
         /// <summary>
         /// Appends an 'ID' child element to the existing set of child
-        /// elements.
+        /// elements, in place of any 'ID' element already there.
         /// </summary>
         /// <param name="xml">
         /// Existing XML representation to which we will append the 'ID'
@@ -323,6 +323,8 @@ namespace GARRETRA.EC.Directory
         {
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(xml);
+            foreach (XmlNode old in xDoc.DocumentElement.SelectNodes("ID").Cast<XmlNode>().ToList())
+                xDoc.DocumentElement.RemoveChild(old);
             XmlDocumentFragment f = xDoc.CreateDocumentFragment();
             f.InnerXml = string.Format(CultureInfo.InvariantCulture, "<ID>{0}</ID>", id);
             xDoc.DocumentElement.AppendChild(f);

@@ -53,17 +53,18 @@ namespace Tests
                 SaveProject(fx, folder, "Budget.egp", bytes);
                 Assert.Equal(bytes, File.ReadAllBytes(store[c_Projects + "/Budget.egp(Project.EG)"]));
 
+                // A loaded project renamed before any other content call.
                 EGProject project = Reread(folder, "Budget.egp");
-                string target = Path.Combine(fx.Folder, "out");
-                Directory.CreateDirectory(target);
-                project.GetContent(target);
-                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(target, "Budget.egp")));
-
                 project.Name = "Forecast.egp";
                 project.Update();
                 Assert.False(File.Exists(store[c_Projects + "/Budget.egp(Project.EG)"]));
                 Assert.Equal(bytes, File.ReadAllBytes(store[c_Projects + "/Forecast.egp(Project.EG)"]));
+
                 project = Reread(folder, "Forecast.egp");
+                string target = Path.Combine(fx.Folder, "out");
+                Directory.CreateDirectory(target);
+                project.GetContent(target);
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(target, "Forecast.egp")));
 
                 fx.Broker.DeleteObject(project);
                 Assert.False(File.Exists(store[c_Projects + "/Forecast.egp(Project.EG)"]));

@@ -178,7 +178,8 @@ namespace Tests
         [Fact]
         public void FoldersAndTheirObjectsLoad()
         {
-            using (var fx = new DirectoryFixture())
+            using (var fx = new DirectoryFixture(new XElement("OMCube", new XElement("ID", "A5TEST01.CB1"),
+                new XElement("ParentID", "A5TEST01.FD3"), new XElement("Name", "Sales"), new XElement("Schema", "SalesSchema"))))
             {
                 Assert.Equal(new[] { "Shared Data", "System", "Users" }, fx.Broker.Root.OMFolders.Select(f => f.Name));
                 OMFolder shared = Folder(fx.Broker, "Shared Data");
@@ -199,6 +200,8 @@ namespace Tests
                 Assert.Equal("CLASS", ((OMDataset)data.OMDatasets["CLASS"]).TableName);
                 Assert.Equal(InformationMap.eDataType.Relational, ((InformationMap)data.InformationMaps["Class Map"]).DataType);
                 Assert.Empty(data.EGProjects);
+                var cubes = new Collection("Cubes", typeof(OMCube), data.ID, data, Base.eNodeType.Branch, true, false);
+                Assert.Equal("SalesSchema", ((OMCube)cubes["Sales"]).SchemaName);
 
                 // The same names under another folder are other objects.
                 var personal = (EGProject)Folder(fx.Broker, "Users", "Projects").EGProjects["Quarterly Analysis"];
@@ -282,6 +285,7 @@ namespace Tests
         [InlineData("SearchName='\"Refresh Sales\"'", "Reloads the sales tables")]
         [InlineData("DateRange='Specify' DateFrom='{0}' DateTo='{1}'", "Quarterly sales analysis|Reloads the sales tables")]
         [InlineData("SearchName='Quarterly' DateMode='LastModified' DateRange='Specify' DateFrom='{2}' DateTo='{3}'", "Personal copy")]
+        [InlineData("SearchName='Refresh' Locations='Nowhere;Shared Data'", "Reloads the sales tables")]
         public void SearchReportsMatchesThenCompletes(string attributes, string descriptions)
         {
             using (var fx = new DirectoryFixture())
@@ -295,6 +299,22 @@ namespace Tests
                 List<Base> results = RunSearch(fx, xml, out completions);
                 Assert.Equal(1, completions);
                 Assert.Equal(descriptions.Split('|').OrderBy(d => d), results.Select(r => r.Description).OrderBy(d => d));
+            }
+        }
+
+        [Fact]
+        public void SearchAfterSigningInAgainSearchesTheNewSignIn()
+        {
+            var archive = new XElement("StoredProcess", new XElement("ID", "A5TEST01.SP2"), new XElement("ParentID", "A5TEST01.FD2"),
+                new XElement("Name", "Archive Sales"));
+            using (var fx = new DirectoryFixture())
+            using (var other = new DirectoryFixture(false, archive))
+            {
+                string xml = "<Search SearchName='Archive'><Types><Type>GARRETRA.EC.Directory.Model.StoredProcess</Type></Types></Search>";
+                int completions;
+                Assert.Empty(RunSearch(fx, xml, out completions));
+                fx.Service.Login(DirectoryFixture.Host, other.Port, DirectoryFixture.User, DirectoryFixture.Password);
+                Assert.Equal("Archive Sales", RunSearch(fx, xml, out completions).Single().Name);
             }
         }
 
@@ -375,6 +395,12 @@ namespace Tests
                 Group reread = Folder(fx.Broker, "Shared Data", "Projects").AccessList.OfType<Group>().Single(g => g.Name == "Viewers");
                 Assert.True(reread.WriteAccess);
                 Assert.Equal("Read only", reread.Description);
+
+                // The group saves its own access to the folder and keeps its access to others.
+                reread.WriteAccess = false;
+                reread.Update();
+                Assert.Equal(new[] { "A5TEST01.FD2=R", "A5TEST01.FD3=R" },
+                    SavedObject(fx, "Group", "Viewers").Elements("Access").Select(a => (string)a.Attribute("Object") + "=" + a.Value).OrderBy(a => a));
             }
         }
 

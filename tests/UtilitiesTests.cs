@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using GARRETRA.EC.Directory;
 using GARRETRA.EC.Directory.Metadata;
 using GARRETRA.EC.Directory.Model;
@@ -28,6 +30,21 @@ namespace Tests
         public void FullNameFromSBIPNamesTheClassAndCollectionsGetObjectWalks(string sbip, string fullName)
         {
             Assert.Equal(fullName, Broker.FullNameFromSBIP(sbip));
+        }
+
+        [Fact]
+        public void FileProviderStoresAnObjectOnceUnderOneId()
+        {
+            var provider = new FileProvider();
+            provider.PutObject("Server", "<?xml version=\"1.0\"?><Server><Name>a</Name><Port>1</Port></Server>");
+            XElement stored = XElement.Parse(provider.GetObject("Server", new[] { "a" }));
+            Assert.Equal("1", (string)stored.Element("Port"));
+
+            // An ID it does not know updates the object of that name, under the object's own ID.
+            provider.PutObject("Server", "<Server><ID>stale</ID><Name>a</Name><Port>2</Port></Server>");
+            XElement updated = XElement.Parse(provider.GetObject("Server", new[] { "a" }));
+            Assert.Equal(new[] { (string)stored.Element("ID") }, updated.Elements("ID").Select(e => e.Value));
+            Assert.Equal("2", (string)updated.Element("Port"));
         }
 
         [Theory]

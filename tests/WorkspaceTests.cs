@@ -276,6 +276,7 @@ namespace Tests
         [InlineData("ReleasePool")]
         [InlineData("Disconnect")]
         [InlineData("Dispose")]
+        [InlineData("LoginAs")]
         public void ReleaseDisconnectAndDisposeCloseWorkspaces(string how)
         {
             using (var fx = new WorkspaceFixture())
@@ -284,7 +285,11 @@ namespace Tests
                 server.ReturnWorkspace(server.GetWorkspace());
                 LocalWorkspaceServer standIn = fx.StandIn("Workspace Server");
                 Assert.Equal(2, standIn.OpenWorkspaces.Length);
-                typeof(Server).GetMethod(how, Type.EmptyTypes).Invoke(server, null);
+                if (how == "LoginAs") // signing in again disposes the earlier sign-in's servers
+                    fx.Directory.Service.LoginAs(DirectoryFixture.OtherUser, DirectoryFixture.Host, fx.Directory.Port,
+                        DirectoryFixture.TrustUser, DirectoryFixture.TrustPassword);
+                else
+                    typeof(Server).GetMethod(how, Type.EmptyTypes).Invoke(server, null);
                 Assert.Equal(how == "ReleasePool" ? 1 : 0, standIn.OpenWorkspaces.Length);
                 Assert.Equal(how != "Disconnect", server.IsConnected);
             }

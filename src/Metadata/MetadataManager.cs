@@ -70,8 +70,9 @@ namespace GARRETRA.EC.Directory.Metadata
 
         /// <summary>
         /// Stores what a model object's ToXML writes: one with a known ID is updated, any other is
-        /// added with a new ID; an access list sets the listed groups' access to the object. Returns
-        /// the object's ID; what was read before is dropped.
+        /// added with a new ID; an access list sets the listed groups' access to the object, and a
+        /// group's Access element its access to the object it names. Returns the object's ID; what
+        /// was read before is dropped.
         /// </summary>
         public string PutObject(string typeName, string xml)
         {
@@ -79,10 +80,15 @@ namespace GARRETRA.EC.Directory.Metadata
             XElement accessList = obj.Element("AccessList");
             if (accessList != null)
                 accessList.Remove();
+            XElement access = obj.Element("Access");
+            if (access != null)
+                access.Remove();
             string id = OMSProvider.Session.PutObject(typeName, obj.ToString());
             if (accessList != null)
                 foreach (XElement identity in accessList.Elements())
                     OMSProvider.Session.SetAccess((string)identity.Attribute("ID"), id, (string)identity.Attribute("Access"));
+            if (access != null)
+                OMSProvider.Session.SetAccess(id, (string)access.Attribute("Object"), access.Value);
             s_Logger.DebugFormat("PutObject({0}): {1}", typeName, id);
             ClearMetadata();
             return id;

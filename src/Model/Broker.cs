@@ -507,6 +507,7 @@ namespace GARRETRA.EC.Directory.Model
                     case "Server":
                     case "Library":
                     case "OMFolder":
+                    case "OMCube":
                     case "OMDataset":
                     case "OMFile":
                     case "StoredProcess":

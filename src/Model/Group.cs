@@ -24,6 +24,15 @@ namespace GARRETRA.EC.Directory.Model
             xmlWriter.WriteElementString("Name", m_Name);
             xmlWriter.WriteElementString("ID", m_ID);
             xmlWriter.WriteElementString("Description", m_Description);
+            // The group's access to the object whose access list it was read from: R, W or RW.
+            OMBase owner = m_Parent as OMBase;
+            if (owner != null)
+            {
+                xmlWriter.WriteStartElement("Access");
+                xmlWriter.WriteAttributeString("Object", owner.ID);
+                xmlWriter.WriteString((ReadAccess ? "R" : "") + (WriteAccess ? "W" : ""));
+                xmlWriter.WriteEndElement();
+            }
             xmlWriter.WriteEndElement();
             xmlWriter.WriteEndDocument();
             return strWriter.ToString();

@@ -24,8 +24,8 @@ namespace GARRETRA.EC.Directory.Model
                     {
                         case "Access":
                             // The access text sets the flags: R gives read, W gives write, RW or
-                            // WR give both, and any other value leaves both off.
-                            attrName = xn.FirstChild.Value;
+                            // WR give both, and any other value, or none, leaves both off.
+                            attrName = xn.InnerText;
                             switch (attrName)
                             {
                                 case "R":

@@ -46,7 +46,7 @@ namespace GARRETRA.EC.Directory.Model
                 throw new InvalidOperationException("DAV content services must be configured to retrieve project");
             
             // Must handle case where update is called on new object that has never been saved to DAV
-            if (m_PublicType == null)
+            if (ID == null)
                 throw new InvalidOperationException("GetContent call invalid on new project not yet saved to DAV");
             
             InitContentService();

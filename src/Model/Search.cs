@@ -270,13 +270,15 @@ namespace GARRETRA.EC.Directory.Model
         /// <param name="refreshCollections">True if users want the search to be based on the most recent collections.</param>
         public void StartSearch(string xml, bool refreshCollections)
         {
+            // A search still running keeps its criteria: the new one is refused before any is read.
+            if (m_WorkerThread.IsBusy)
+                throw new InvalidOperationException("A search is already running.");
+
             // Refreshing the root before ParseXml makes location lookups use current folders.
             if (refreshCollections)
                 m_broker.Root.Refresh();
 
             ParseXml(xml);
-            // RunWorkerAsync throws InvalidOperationException if a previous search is still
-            // running.
             m_WorkerThread.RunWorkerAsync();
         }
 
@@ -310,9 +312,9 @@ namespace GARRETRA.EC.Directory.Model
         private void m_WorkerThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Completion always sends an empty result list with searchComplete true, including
-            // after a cancel or an error.
+            // after a cancel or an error; an error that stopped the search goes with it.
             OnResultsReady(sender, new SearchResultsReadyEventArgs(
-                new ReadOnlyCollection<Base>(new List<Base>()), true));
+                new ReadOnlyCollection<Base>(new List<Base>()), true) { Error = e.Error });
         }
 
         private void m_WorkerThread_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -504,9 +506,10 @@ namespace GARRETRA.EC.Directory.Model
                 }
                 else
                 {
-                    // Unresolvable paths add whatever GetOMFolderByPath returns, which can be
-                    // null.
-                    m_searchLocations.Add(GetOMFolderByPath(m_broker.Root.OMFolders, folders[index]));
+                    // A path that names no folder under the root adds no location.
+                    OMFolder folder = GetOMFolderByPath(m_broker.Root.OMFolders, folders[index]);
+                    if (folder != null)
+                        m_searchLocations.Add(folder);
                 }
             }
 
@@ -656,5 +659,10 @@ namespace GARRETRA.EC.Directory.Model
         /// <remarks>If you see this flag as true, no more results will
         /// come once that particular call to the event handler has finished.</remarks>
         public bool SearchComplete { get; private set; }
+
+        /// <summary>
+        /// The error that stopped the search, or null when it ran to its end or was cancelled.
+        /// </summary>
+        public Exception Error { get; internal set; }
     }
 }
