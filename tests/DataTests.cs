@@ -302,6 +302,13 @@ namespace Tests
                 Assert.False(lib1.IsReadOnly);
                 Assert.Equal(new[] { "CLASS", "CLASSV" }, lib1.BoundDatasets.Cast<BoundDataset>().Select(d => d.Name));
                 Assert.True(((BoundDataset)lib1.BoundDatasets["CLASS"]).IsIndexed);
+                // A library that fails to assign gives its own error and hands its workspace back.
+                GARRETRAWorkspace ws = server.GetWorkspace();
+                server.ReturnWorkspace(ws);
+                Directory.Delete(Path.Combine(standIn.RootFolder, "PROD.SALES.LIB2"), true);
+                var lib2 = (BoundLibrary)sales.BoundLibraries["LIB2"];
+                Assert.Contains("does not exist", Assert.Throws<SDSException>(() => lib2.BoundDatasets).InnerException.Message);
+                Assert.Same(ws, server.GetWorkspace());
                 WriteClass(Path.Combine(standIn.RootFolder, "PROD.SALES.LIB3"));
                 File.WriteAllText(Path.Combine(standIn.RootFolder, "PROD.SALES.LIB3", "SASBOUND"), "");
                 sales.Refresh();

@@ -129,9 +129,11 @@ namespace GARRETRA.EC.Directory.Model
         internal void PopulateBoundDatasets(ref Collection collection)
         {
             GARRETRAWorkspace ws                 = this.Server.GetWorkspace();
+            bool fAssigned                       = false;
             try
             {
                 this.Assign(ws);
+                fAssigned                   = true;
                 IWorkspace iws              = ws.Workspace;
                 // The OLE DB provider attaches to the same workspace, so the libref assigned above
                 // can be seen from SQL.
@@ -180,9 +182,17 @@ namespace GARRETRA.EC.Directory.Model
             }
             finally
             {
-                // The libref is deassigned before the workspace goes back to the pool.
-                this.Deassign(ws);
-                this.Server.ReturnWorkspace(ws);
+                // The libref, once assigned, is deassigned before the workspace goes back to the
+                // pool, which it does whatever the deassignment gives.
+                try
+                {
+                    if (fAssigned)
+                        this.Deassign(ws);
+                }
+                finally
+                {
+                    this.Server.ReturnWorkspace(ws);
+                }
             }
         }
         #endregion

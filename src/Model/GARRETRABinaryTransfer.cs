@@ -173,13 +173,13 @@ namespace GARRETRA.EC.Directory.Model
         public override void TransferFile(IFileService srcFS, bool isSrcMVS, string srcPath, string destPath)
         {
             Debug.Assert(destPath != null);
-            Debug.Assert(m_Fileref != null);
 
             GARRETRA.IBinaryStream ibsSrc = null;
             GARRETRA.IBinaryStream ibsDest = null;
 
             // The base call assigns both the source and destination filerefs used below.
             base.TransferFile(srcFS, isSrcMVS, srcPath, destPath);
+            Debug.Assert(m_Fileref != null);
 
             try
             {

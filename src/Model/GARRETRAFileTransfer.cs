@@ -236,9 +236,8 @@ namespace GARRETRA.EC.Directory.Model
             {
                 m_fDisposed = true;
 
-                // m_FileStream is disposed without a null check, so this throws if the stream was
-                // never opened.
-                if (disposing)
+                // TransferFile and CreateFile never open a local stream.
+                if (disposing && m_FileStream != null)
                     m_FileStream.Dispose();
             }
         }

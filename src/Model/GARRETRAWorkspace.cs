@@ -523,10 +523,11 @@ namespace GARRETRA.EC.Directory.Model
                 m_ODSDestinations.Remove(dest);
                 // Output is complete only when the last open destination closes, and its path
                 // becomes ODSPath.
-                if ((m_ODSDestinations.Count == 0) && (OutputComplete != null))
+                if (m_ODSDestinations.Count == 0)
                 {
                     m_ODSPath = path;
-                    OutputComplete(this, EventArgs.Empty);
+                    if (OutputComplete != null)
+                        OutputComplete(this, EventArgs.Empty);
                 }
             }
         }

@@ -225,7 +225,7 @@ namespace GARRETRA.EC.Directory.Model
 
             // Throws if metadata supplied no Libref element, because m_Libref would still be null
             // here.
-            m_Libref = m_Libref.ToUpper(CultureInfo.CurrentCulture);
+            m_Libref = m_Libref.ToUpperInvariant();
             
 
             // Indicate that this was retrieved from metadata
@@ -825,7 +825,7 @@ namespace GARRETRA.EC.Directory.Model
                 // As of 9.4M2, can pass connection credentials for DBMS libraries, including SAP which requires it
                 var server = (Server)Parent;
                 var garretraVersionInfo = UtilityFunctions.ParseGarretraVersionInfo(server.GARRETRAVersionLong);
-                bool is94M2OrLater = garretraVersionInfo.MajorMinor > 9.4 || (garretraVersionInfo.MajorMinor == 9.4 && garretraVersionInfo.TSLetter == 'M' && garretraVersionInfo.TSLevel >= 3);
+                bool is94M2OrLater = garretraVersionInfo.MajorMinor > 9.4 || (garretraVersionInfo.MajorMinor == 9.4 && garretraVersionInfo.TSLetter == 'M' && garretraVersionInfo.TSLevel >= 2);
                 
                 // The SystemSettings key Directory.IgnoreDBMSLibraryPromptingVersionCheck allows this support to be
                 // used with a Workspace Server version that would otherwise not pass the version check.

@@ -252,7 +252,7 @@ namespace GARRETRA.EC.Directory.Model
       m_ServerState = server.m_ServerState;
       m_CreatedUserObjects = server.m_CreatedUserObjects;
       m_UserFolder = server.m_UserFolder;
-      m_UserLibrary = server.UserLibrary;
+      m_UserLibrary = server.m_UserLibrary;
       m_fDoNotDispose = true;
 
       m_AssignedClientLibraries = new Dictionary<string, ClientLibnameInfo>();
@@ -568,8 +568,9 @@ namespace GARRETRA.EC.Directory.Model
       {
         if (s_Pools.ContainsKey(this.Name))
         {
-          s_Pools[this.Name].Dispose();
-          s_Pools.Remove(this.Name);
+          Pool pool;
+          if (s_Pools.TryRemove(this.Name, out pool))
+            pool.Dispose();
         }
       }
     }
@@ -698,6 +699,9 @@ namespace GARRETRA.EC.Directory.Model
     private GARRETRAWorkspace MakeConnection(ConnectionInfo connInfo, ePriority priority)
     {
       GARRETRA.IWorkspace iws = Connect(connInfo);
+      // Connect gives null when the user cancelled while it was pending.
+      if (iws == null)
+        throw new SDSException(eErrorCode.UserCancel, "Canceled by user");
       // only store server state on first connection
       if (!this.IsConnected)
       {
@@ -1535,9 +1539,11 @@ namespace GARRETRA.EC.Directory.Model
       var strm = this.GetType().GetTypeInfo().Assembly.GetManifestResourceStream(resource);
       if (strm != null)
       {
-        var sr = new StreamReader(strm);
-        string ae = sr.ReadToEnd();
-        sb.AppendLine(ae);
+        using (var sr = new StreamReader(strm))
+        {
+          string ae = sr.ReadToEnd();
+          sb.AppendLine(ae);
+        }
       }
 
       // define scratch library
@@ -1558,12 +1564,14 @@ namespace GARRETRA.EC.Directory.Model
     {
       GARRETRA.EC.Utilities.Util.CheckThread();
 
-      // The flag is checked without the lock first for speed, and set only after the work is done,
-      // so two threads can both pass this test and run the body in turn.
+      // The flag is checked without the lock first for speed, and again under it, since it is set
+      // only after the work is done.
       if (m_CreatedUserObjects)
         return;
       lock (m_CreateUserObjectsSync)
       {
+        if (m_CreatedUserObjects)
+          return;
         // odd - this enters the GetWO() CreatePool() and tries to lock() m_Sync,
         // which, under certain conditions, will cause a deadlock here...
         GARRETRAWorkspace ws = GetWorkspace(ePriority.High, false);
@@ -1611,7 +1619,7 @@ namespace GARRETRA.EC.Directory.Model
               // The pool builds its workspaces through NewWorkspace, so each member runs the
               // autoexec and records the master's identifier.
               Func<ePriority, IPoolable> NewWS = NewWorkspace;
-              s_Pools.Add(m_Name, new Pool(NewWS));
+              s_Pools.TryAdd(m_Name, new Pool(NewWS));
           }
       }
     }
@@ -1633,8 +1641,8 @@ namespace GARRETRA.EC.Directory.Model
                   new ConcurrentDictionary<string, GARRETRAWorkspace>();
 
     // static member variable; shared between all servers
-    static Dictionary<string, Pool> s_Pools =
-                  new Dictionary<string, Pool>();
+    static ConcurrentDictionary<string, Pool> s_Pools =
+                  new ConcurrentDictionary<string, Pool>();
 
     #region IDisposable Members
 

@@ -12,9 +12,7 @@ namespace GARRETRA.EC.Directory.Model
         /// </summary>
         public TransferProgressEventArgs()
         {
-            // A total of -1 means unknown size, and files are deleted on cancel by default. The
-            // four-argument constructor sets neither value, so DeleteFileOnCancel stays false and
-            // TotalBytes takes the given value.
+            // A total of -1 means unknown size, and files are deleted on cancel by default.
             TotalBytes = -1;
             DeleteFileOnCancel = true;
         }
@@ -31,6 +29,7 @@ namespace GARRETRA.EC.Directory.Model
             this.TotalBytes = totalBytes;
             this.Data = data;
             this.CancelFlag = cancelFlag;
+            this.DeleteFileOnCancel = true;
         }
         /// <summary>
         /// Number of bytes that have been transferred so far.
