@@ -114,9 +114,6 @@ namespace GARRETRA.EC.Directory.Model
             // Remove tree extensions from m_RootPath
             string rootPath                     = m_RootPath.Substring(0, m_RootPath.Length - 2);
 
-            // Remove the trailing 
-            int trailer                         = virtualPathLength;
-
             List<string> boundFolders           = new List<string>();
             string previousBranch               = "";
 
@@ -141,11 +138,11 @@ namespace GARRETRA.EC.Directory.Model
                     {
                         // Removes duplicates only among consecutive entries, so repeated segments
                         // are collapsed only when the server lists them next to each other.
-                        if (libTokens[trailer] != previousBranch)
+                        if (libTokens[virtualPathLength] != previousBranch)
                         {
-                            BoundFolder subFolder = new BoundFolder(libTokens[trailer], this, m_Server, m_RootPath);
+                            BoundFolder subFolder = new BoundFolder(libTokens[virtualPathLength], this, m_Server, m_RootPath);
                             collection.Add(subFolder.Name, subFolder);
-                            previousBranch = libTokens[trailer];
+                            previousBranch = libTokens[virtualPathLength];
                         }
                     }
                 }

@@ -37,14 +37,14 @@ namespace GARRETRA.EC.Directory.Model
             lock (m_Sync)
             {
                 m_Libref    = MakeTempName();
-                ILibref l   = null;
+                ILibref libref = null;
                 try {
-                    l       = ws.DataService.AssignLibref(m_Libref, "", m_Path, "DISP=SHR");
+                    libref  = ws.DataService.AssignLibref(m_Libref, "", m_Path, "DISP=SHR");
                 }
                 catch (Exception e){
                     throw new SDSException(eErrorCode.GARRETRAOperation, e);
                 }
-                return l;
+                return libref;
             }
         }
         public void Deassign(GARRETRAWorkspace ws)
@@ -107,8 +107,8 @@ namespace GARRETRA.EC.Directory.Model
                     GARRETRAWorkspace ws             = this.Server.GetWorkspace();
                     try
                     {
-                        ILibref l               = this.Assign(ws);
-                        m_fReadOnly             = l.IsReadOnly;
+                        ILibref libref          = this.Assign(ws);
+                        m_fReadOnly             = libref.IsReadOnly;
                         m_fStatusValid          = true;
                         // Deassign is skipped if reading IsReadOnly throws, but the workspace is
                         // still returned.
@@ -144,10 +144,10 @@ namespace GARRETRA.EC.Directory.Model
 
                     cnn.Open();
 
-                    string  str             = "select * from sashelp.vmember where libname='{0}' and memtype in ('DATA' 'VIEW')";
+                    string  queryFormat      = "select * from sashelp.vmember where libname='{0}' and memtype in ('DATA' 'VIEW')";
                     // The libref is generated internally, so the query text depends only on that
                     // generated name.
-                    string queryString      = string.Format(CultureInfo.InvariantCulture, str, this.m_Libref);
+                    string queryString      = string.Format(CultureInfo.InvariantCulture, queryFormat, this.m_Libref);
 
                     OleDbCommand command    = new OleDbCommand(queryString, cnn);
                     OleDbDataReader reader  = command.ExecuteReader(System.Data.CommandBehavior.CloseConnection);

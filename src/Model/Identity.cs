@@ -16,17 +16,16 @@ namespace GARRETRA.EC.Directory.Model
         {
             try
             {
-                XmlNodeList xnlL = m_XML.LastChild.ChildNodes;
-                foreach (XmlNode xn in xnlL)
+                XmlNodeList nodeList = m_XML.LastChild.ChildNodes;
+                foreach (XmlNode xn in nodeList)
                 {
-                    string attrName = xn.Name;
-                    switch (attrName)
+                    string elementName = xn.Name;
+                    switch (elementName)
                     {
                         case "Access":
                             // The access text sets the flags: R gives read, W gives write, RW or
                             // WR give both, and any other value, or none, leaves both off.
-                            attrName = xn.InnerText;
-                            switch (attrName)
+                            switch (xn.InnerText)
                             {
                                 case "R":
                                     m_fReadAccess = true;

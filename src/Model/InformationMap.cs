@@ -11,14 +11,14 @@ namespace GARRETRA.EC.Directory.Model
 
         internal InformationMap(string xmlStr, Base parent) : base(xmlStr, parent, eNodeType.Leaf, "InformationMap.Relational")
         {
-            string attrName = null;
+            string fieldName = null;
             try
             {
-                System.Xml.XmlNodeList xnlL = m_XML.LastChild.ChildNodes;
-                foreach (System.Xml.XmlNode xn in xnlL)
+                System.Xml.XmlNodeList nodeList = m_XML.LastChild.ChildNodes;
+                foreach (System.Xml.XmlNode xn in nodeList)
                 {
-                    attrName = xn.Name;
-                    switch (attrName)
+                    fieldName = xn.Name;
+                    switch (fieldName)
                     {
                         case "DataType":
                             // The parse is case-sensitive, so a value that does not exactly match
@@ -30,10 +30,10 @@ namespace GARRETRA.EC.Directory.Model
             }
             catch 
             {
-                // Any failure is reported as missing metadata, naming the attribute being read
+                // Any failure is reported as missing metadata, naming the element being read
                 // when it happened.
                 string message = String.Format(System.Globalization.CultureInfo.InvariantCulture, 
-                    "Required metadata [{0}] missing from {1} [{2}]", attrName, GetType().Name, m_Name);
+                    "Required metadata [{0}] missing from {1} [{2}]", fieldName, GetType().Name, m_Name);
                 throw new SDSException(eErrorCode.MetadataMissing, message);
             }
             // The XML is dropped after parsing because it is no longer needed.

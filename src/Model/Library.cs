@@ -703,10 +703,8 @@ namespace GARRETRA.EC.Directory.Model
             {
                 // MLE modes always use the META engine, whatever Engine holds. Client mode uses
                 // Engine as stored, which may be null.
-                string engine = m_AssignMode == eAssignMode.MLEShowAll || m_AssignMode == eAssignMode.MLEShowDefined
+                return m_AssignMode == eAssignMode.MLEShowAll || m_AssignMode == eAssignMode.MLEShowDefined
                     ? "META" : m_Engine;
-
-                return engine;
             }
         }
 

@@ -93,7 +93,7 @@ namespace GARRETRA.EC.Directory.Model
     private string m_FolderRoot = ".";
     private string m_GridInitializationProgram = "";
     private object m_Sync = new object();
-    private object m_Sync2 = new object();
+    private object m_WSCacheSync = new object();
     private object m_CreateUserObjectsSync = new object();
 
     private static eTransferMode s_TransferMode;
@@ -327,7 +327,7 @@ namespace GARRETRA.EC.Directory.Model
       if (priority == ePriority.High)
       {
         // get a workspace for the master folder and pooling server workspaces
-        lock (m_Sync2)
+        lock (m_WSCacheSync)
         {
           // One master workspace per server name is cached across all Server instances, so a copy
           // made by the copy constructor shares it with the original.
@@ -831,9 +831,8 @@ namespace GARRETRA.EC.Directory.Model
     {
       get
       {
-        var coll = new Collection(Strings.BoundLibraries, typeof(BoundFolder), null,
-                                  this, eNodeType.Tree, true, false);
-        return coll;
+        return new Collection(Strings.BoundLibraries, typeof(BoundFolder), null,
+                              this, eNodeType.Tree, true, false);
       }
     }
 
@@ -928,8 +927,7 @@ namespace GARRETRA.EC.Directory.Model
           string path = ws.FileService.ResolveRootPath(sb.ToString());
 
           // our current folder
-          var fld = new Folder(sb.ToString(), this, path, new DateTime(0));
-          return fld;
+          return new Folder(sb.ToString(), this, path, new DateTime(0));
         }
         finally
         {
@@ -1200,7 +1198,7 @@ namespace GARRETRA.EC.Directory.Model
               {
                 SortedList<double, string> levelMap = librefLevelsMap[libref];
                 // add libref level pair 
-                levelMap.Add((double)level, path);
+                levelMap.Add(level, path);
               }
               else
               {
@@ -1213,7 +1211,7 @@ namespace GARRETRA.EC.Directory.Model
                   newLibrary.Path = path; 
 
                   SortedList<double, string> levelMap = new SortedList<double, string>();
-                  levelMap.Add((double)level, path);
+                  levelMap.Add(level, path);
                   librefLevelsMap.Add(libref, levelMap);
 
                   newLibrary.Origin = Base.eOrigin.Live;
@@ -1250,7 +1248,7 @@ namespace GARRETRA.EC.Directory.Model
             // "/a, /b".
             foreach (string librefKey in librefLevelsMap.Keys)
             {
-              SortedList<double, string> levelMap = (SortedList<double, string>)librefLevelsMap[librefKey];
+              SortedList<double, string> levelMap = librefLevelsMap[librefKey];
               
               // if more than one value found for libref, all will need concatenated with the ", " delimiter in the same order as it is at server-level
               if (!(levelMap.Count <= 1))
@@ -1414,14 +1412,14 @@ namespace GARRETRA.EC.Directory.Model
         // prepare locale
         if (m_Broker.ServerLocaleMode == eLocaleModes.MatchApplicationLanguage)
         {
-          CultureInfo c_ = CultureInfo.CurrentUICulture;
+          CultureInfo culture = CultureInfo.CurrentUICulture;
           // A neutral UI culture such as "fr" is replaced by the regional culture when both share
           // a language, so the server gets a specific locale such as fr-CA.
-          if (c_.IsNeutralCulture && c_.TwoLetterISOLanguageName.Equals(CultureInfo.CurrentCulture.TwoLetterISOLanguageName))
+          if (culture.IsNeutralCulture && culture.TwoLetterISOLanguageName.Equals(CultureInfo.CurrentCulture.TwoLetterISOLanguageName))
           {
-            c_ = CultureInfo.CurrentCulture;
+            culture = CultureInfo.CurrentCulture;
           }
-          opts = string.Format(CultureInfo.InvariantCulture, "LOCALE={0}", c_);
+          opts = string.Format(CultureInfo.InvariantCulture, "LOCALE={0}", culture);
         }
         else if (m_Broker.ServerLocaleMode == eLocaleModes.MatchWindowsRegionalSetting)
         {
@@ -1541,8 +1539,7 @@ namespace GARRETRA.EC.Directory.Model
       {
         using (var sr = new StreamReader(strm))
         {
-          string ae = sr.ReadToEnd();
-          sb.AppendLine(ae);
+          sb.AppendLine(sr.ReadToEnd());
         }
       }
 
