@@ -123,7 +123,7 @@ namespace GARRETRA.EC.Directory.Model
                 {
                     // ReadBytes returns fewer bytes at the end of the file and an empty array once
                     // the file is done.
-                    buff = (Array)br.ReadBytes(m_BufferSize);
+                    buff = br.ReadBytes(m_BufferSize);
                     if (buff.Length == 0)
                         break;
                     ibs.Write(ref buff);

@@ -95,7 +95,7 @@ namespace GARRETRA.EC.Directory.Model
                         {
                             // Listed modification times are moved by the server time offset, e.g.
                             // 10:00 with an offset of +2h is shown as 12:00.
-                            item = new Folder(m_ListFilesData.m_Names.GetValue(i) as string, collection.Parent,
+                            item = new Folder(name, collection.Parent,
                                 MakePath(m_ListFilesData.m_ListedPath, name),
                                 (DateTime)m_ListFilesData.m_ModTimes.GetValue(i) + m_TimeOffset);
                             collection.Add(item.Name, item);

@@ -67,7 +67,7 @@ namespace GARRETRA.EC.Directory.Model
                 Array lineLengths = new string[linesToRead];
                 Array lines = new string[linesToRead];
 
-                bool fCancel = false, fCancelFlag = true;
+                bool fCancel = false, fDeleteOnCancel = true;
                 while (!fCancel)
                 {
                     // Both arrays are cleared before every ReadLines call, so a short final batch
@@ -83,7 +83,7 @@ namespace GARRETRA.EC.Directory.Model
                         // has been copied.
                         amountDone += line.Length;
                     }
-                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fCancelFlag);
+                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fDeleteOnCancel);
                     // A batch shorter than linesToRead marks end of file. A file whose length is
                     // an exact multiple of 1000 lines takes one more pass that returns zero lines.
                     if ((lines.Length < linesToRead) || (lines.Length == 0)) { break; }
@@ -103,7 +103,7 @@ namespace GARRETRA.EC.Directory.Model
                     {
                         m_FileStream.Close();
                         m_FileStream = null;
-                        if (fCancelFlag) { DeleteLocalOutputFile(localPath); }
+                        if (fDeleteOnCancel) { DeleteLocalOutputFile(localPath); }
                     }
                 }
 
@@ -168,7 +168,7 @@ namespace GARRETRA.EC.Directory.Model
 
                 amountDone = 0;
                 IOMTextBuffer buffer;
-                bool fCancel = false, fCancelFlag=true;
+                bool fCancel = false, fDeleteOnCancel=true;
                 // Text goes out in chunks of m_BufferSize characters rather than by line;
                 // lineNumber counts chunks, and the error message below reports that count.
                 buffer = new IOMTextBuffer(m_BufferSize);
@@ -182,7 +182,7 @@ namespace GARRETRA.EC.Directory.Model
                     lineNumber++;
                     amountDone += numRead;
 
-                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fCancelFlag);
+                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fDeleteOnCancel);
                 }
 
                 if (fCancel)
@@ -200,7 +200,7 @@ namespace GARRETRA.EC.Directory.Model
                         m_FS.DeassignFileref(m_AssignedName);
                         m_AssignedName = null;
                     };
-                    if (fCancelFlag) { DeleteRemoteOutputFile(remotePath); }
+                    if (fDeleteOnCancel) { DeleteRemoteOutputFile(remotePath); }
                 }
                 else
                 {
@@ -219,7 +219,7 @@ namespace GARRETRA.EC.Directory.Model
                 if (e is SDSException) { throw; } 
                 // On MVS, a chunk longer than 27994 characters at the point of failure is reported
                 // as a line-length error rather than a general GARRETRA failure.
-                if (m_fMVS && numRead > 27994)
+                if (m_fMVS && numRead > c_MVSOptimalLRECL)
                 {
                     string msg = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Maximum line length exceeded. Line #{0} contains {1} characters.", lineNumber, numRead);
                     throw new SDSException(eErrorCode.MaxTextLineLengthExceeded, msg);
@@ -285,7 +285,7 @@ namespace GARRETRA.EC.Directory.Model
 
                 amountDone = 0;
                 IOMTextBuffer buffer = new IOMTextBuffer(m_BufferSize);
-                bool fCancel = false, fCancelFlag = true;
+                bool fCancel = false, fDeleteOnCancel = true;
                 while (!fCancel)
                 {
                     // Read asks for at most FreeSpace characters, so the copy below fits the
@@ -299,7 +299,7 @@ namespace GARRETRA.EC.Directory.Model
                     lineNumber++;
                     amountDone += currentLine.Length;
 
-                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fCancelFlag);
+                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fDeleteOnCancel);
                 }
 
                 if (fCancel)
@@ -316,7 +316,7 @@ namespace GARRETRA.EC.Directory.Model
                     }
                     // Only the destination file is removed on cancel; the source file is not
                     // changed.
-                    if (fCancelFlag) { DeleteRemoteOutputFile(destPath); }
+                    if (fDeleteOnCancel) { DeleteRemoteOutputFile(destPath); }
                 }
                 else
                 {
@@ -326,7 +326,7 @@ namespace GARRETRA.EC.Directory.Model
             catch (Exception e)
             {
                 if (e is SDSException) { throw; } 
-                if (m_fMVS && currentLine.Length > 27994)
+                if (m_fMVS && currentLine.Length > c_MVSOptimalLRECL)
                 {
                     string message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Maximum line length exceeded. Line #{0} contains {1} characters.", lineNumber, currentLine.Length);
                     throw new SDSException(eErrorCode.MaxTextLineLengthExceeded, message);
@@ -365,20 +365,20 @@ namespace GARRETRA.EC.Directory.Model
         /// <param name="text">Text to be written to the TEXT file.</param>
         public void PutText(string remotePath, string text)
         {
-            string serverPath = "";
-            string librefName = "";
+            string lrefName = "";
+            string hostOptions = "";
             StringReader stringReader = null;
             ITextStream tsTextFile = null;
             int numRead = 0, lineNumber = 1;
 
             try
             {
-                // On MVS the path, server path and libref are rewritten before the fileref is
+                // On MVS the path, fileref name and host options are rewritten before the fileref is
                 // assigned.
-                if (m_fMVS) { PrepareMVSFileref(true, ref serverPath, ref librefName, ref remotePath); }     
+                if (m_fMVS) { PrepareMVSFileref(true, ref lrefName, ref hostOptions, ref remotePath); }     
 
                 // With a null remotePath a TEMP fileref is assigned instead of a DISK file.
-                m_Fileref = m_FS.AssignFileref(serverPath, (remotePath == null) ? "TEMP" : "DISK", remotePath, librefName, out m_AssignedName);
+                m_Fileref = m_FS.AssignFileref(lrefName, (remotePath == null) ? "TEMP" : "DISK", remotePath, hostOptions, out m_AssignedName);
                 stringReader = new StringReader(text);
                 // A buffer size of 0 is always passed here, whatever the host.
                 tsTextFile = m_Fileref.OpenTextStream(StreamOpenMode.StreamOpenForInputOutput, 0);
@@ -400,7 +400,7 @@ namespace GARRETRA.EC.Directory.Model
             catch (Exception e)
             {
                 if (e is SDSException) { throw; } 
-                if (m_fMVS && numRead > 27994)
+                if (m_fMVS && numRead > c_MVSOptimalLRECL)
                 {
                     string msg = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Maximum line length exceeded. Line #{0} contains {1} characters.", lineNumber, numRead);
                     throw new SDSException(eErrorCode.MaxTextLineLengthExceeded, msg);
@@ -449,7 +449,7 @@ namespace GARRETRA.EC.Directory.Model
                 amountDone = 0;
                 string data;
                 int numLines = 0;
-                bool fInterrupt = false, fCancel=false, fCancelFlag = true;
+                bool fInterrupt = false, fCancel=false, fDeleteOnCancel = true;
 
                 while (!fInterrupt && !fCancel)
                 {
@@ -484,7 +484,7 @@ namespace GARRETRA.EC.Directory.Model
 
                     amountDone += data.Length;
 
-                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fCancelFlag);
+                    FireTransferProgress(amountDone, finalLength, ref fCancel, ref fDeleteOnCancel);
                 }
                 
                 if (fCancel)
@@ -499,7 +499,7 @@ namespace GARRETRA.EC.Directory.Model
                         m_FileStream.Close();
                         m_FileStream = null;
                     }
-                    if (fCancelFlag) { DeleteLocalOutputFile(localPath); }
+                    if (fDeleteOnCancel) { DeleteLocalOutputFile(localPath); }
                 }
             }
             catch (Exception e)

@@ -17,7 +17,7 @@ namespace GARRETRA.EC.Directory.Model
         private static ReaderWriterLockSlim s_Lock = new ReaderWriterLockSlim();
         private static readonly log4net.ILog s_Logger = log4net.LogManager.GetLogger
             (MethodBase.GetCurrentMethod().DeclaringType);
-        private string m_SharedWorkspaceID = null;
+        private string m_ParentWorkspaceID = null;
         private bool m_fDisposed = false;
         private string m_Name;
         private string m_ODSPath;
@@ -149,12 +149,12 @@ namespace GARRETRA.EC.Directory.Model
             // The mask asks the file service for two of the six listing attributes; the remaining
             // attributes come back unused.
             Array aMask = new bool[6] { true, false, true, false, false, false };
-            Array aNames, aPaths, aTypes, aSizes, aTestingWildcard;
-            long[] plBlank1;
-            string sBlank1;
+            Array aNames, aTypeNames, aTypes, aModTimes, aEngines;
+            long[] plSizes;
+            string sListedPath;
 
             GARRETRAFileService.ListFiles(IFileService, path, FileServiceListFilesMode.FileServiceListFilesModeUnsorted, ref aMask,
-                out sBlank1, out aNames, out aPaths, out aTypes, out plBlank1, out aSizes, out aTestingWildcard);
+                out sListedPath, out aNames, out aTypeNames, out aTypes, out plSizes, out aModTimes, out aEngines);
 
             System.Collections.Generic.List<string> aFiles = new System.Collections.Generic.List<string>();
             for (int i = 0; i < aTypes.Length; i++)
@@ -215,9 +215,6 @@ namespace GARRETRA.EC.Directory.Model
 
             System.Data.OleDb.OleDbConnection iomConn = new System.Data.OleDb.OleDbConnection(
                 string.Format("Provider=garretra.iomprovider.1; GARRETRA Workspace ID={0}", iWS.UniqueIdentifier));
-            string value = string.Empty;
-            string macroVarName = string.Empty;
-
             try
             {
                 iomConn.Open();
@@ -234,9 +231,7 @@ namespace GARRETRA.EC.Directory.Model
                 {
                     while (dr.Read())
                     {
-                        macroVarName = dr["name"].ToString();
-                        value = dr["value"].ToString();
-                        macroVarValues[macroVarName] = value;
+                        macroVarValues[dr["name"].ToString()] = dr["value"].ToString();
                     }
                 }
                 finally
@@ -290,8 +285,8 @@ namespace GARRETRA.EC.Directory.Model
 
         public string ParentWorkspaceID
         {
-            get { return m_SharedWorkspaceID; }
-            internal set { m_SharedWorkspaceID = value; }
+            get { return m_ParentWorkspaceID; }
+            internal set { m_ParentWorkspaceID = value; }
         }
 
         public string Name
