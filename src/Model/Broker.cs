@@ -486,7 +486,7 @@ namespace GARRETRA.EC.Directory.Model
             // The filter is parent class, parent name, ItemData as a string, and the path. The
             // path is "/" under the root, and otherwise the OMBase parent's path. For an OMFolder
             // under a non-OMBase, non-root parent, the cast throws.
-            string[] filter = Array.CreateInstance(typeof(string), 4) as string[];
+            string[] filter = new string[4];
             filter[0] = collection.Parent.GetType().Name;
             filter[1] = collection.Parent.Name;
             filter[2] = collection.ItemData as string;
@@ -541,7 +541,7 @@ namespace GARRETRA.EC.Directory.Model
         private void PopulateFromFileProvider(Collection collection)
         {
             string typeName = collection.ItemType.Name;
-            string[] filter = Array.CreateInstance(typeof(string), 4) as string[];
+            string[] filter = new string[4];
             filter[0] = collection.Parent.GetType().Name;
             filter[1] = collection.Parent.Name;
             filter[2] = collection.ItemData as string;

@@ -214,8 +214,7 @@ namespace GARRETRA.EC.Directory.Model
 
         private string PathFromSBIP(string sbip)
         {
-            string davPath = sbip;
-            davPath = m_uriRoot.AbsoluteUri + davPath;
+            string davPath = m_uriRoot.AbsoluteUri + sbip;
             s_Logger.DebugFormat("Sbip \"{0}\" maps to DAV path \"{1}\"", sbip, davPath);
             return davPath;
         }

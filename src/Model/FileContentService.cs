@@ -63,8 +63,8 @@ namespace GARRETRA.EC.Directory.Model
             // Expects the sbip to end with an extension in parentheses. For example
             // "/R/Sales(xls)" gives "xls", and the file is renamed to "newName(xls)". With no '('
             // the index is -1, and Substring either takes the wrong text or throws.
-            int dotLocation = sbip.LastIndexOf('(');
-            string extension = sbip.Substring(dotLocation + 1, sbip.Length - dotLocation - 2);
+            int parenIndex = sbip.LastIndexOf('(');
+            string extension = sbip.Substring(parenIndex + 1, sbip.Length - parenIndex - 2);
 
             if (System.IO.File.Exists(path))
             {

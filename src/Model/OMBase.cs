@@ -520,10 +520,10 @@ namespace GARRETRA.EC.Directory.Model
             // Any trailing ")" is taken as an existing public type and left alone.
             if (!sbip.EndsWith(")", StringComparison.OrdinalIgnoreCase))
             {
-                var publicType = System.IO.Path.GetExtension(sbip);
+                var extension = System.IO.Path.GetExtension(sbip);
                 // The type is derived from the file extension. For example, "/a/b.garretra" gets the
                 // public type mapped from ".garretra".
-                return string.Format(CultureInfo.InvariantCulture, "{0}({1})", sbip, Util.ExtToPublicType(publicType));
+                return string.Format(CultureInfo.InvariantCulture, "{0}({1})", sbip, Util.ExtToPublicType(extension));
             }
             return sbip;
         }

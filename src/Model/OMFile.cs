@@ -126,7 +126,7 @@ namespace GARRETRA.EC.Directory.Model
             if (Parent == null)
                 throw new InvalidOperationException("Location must be specified before calling Update");
 
-            bool isNewUnnamedItem = false;
+            bool isNewItem = false;
             // Looked up first so a name already saved in the folder updates that item instead of
             // creating a duplicate.
             m_ID = NameToID(Name);
@@ -135,18 +135,18 @@ namespace GARRETRA.EC.Directory.Model
             if (m_OriginalName == null)
             {
                 m_OriginalName = Name;
-                isNewUnnamedItem = true;
+                isNewItem = true;
             }
             // Check for rename
             else if (m_OriginalName != Name)
             {
                 // Must rename content first since metadata constructs the SBIP
-                string origName = Name;
+                string newName = Name;
                 // SBIP is built from Name, so Name is briefly set back to the old value to get the
                 // old content path, then restored.
                 Name = m_OriginalName;
                 string oldsbip = SBIP;
-                Name = origName;
+                Name = newName;
 
                 string newSBIPname = SBIP.Substring(SBIP.LastIndexOf('/') + 1);
                 s_Logger.Info(String.Format(CultureInfo.InvariantCulture, "Renaming DAV content: DAV path = {0}, new name = {1}",  oldsbip, newSBIPname));
@@ -174,7 +174,7 @@ namespace GARRETRA.EC.Directory.Model
             catch (Exception ex)
             {
                 // If metadata was saved, but content was not, clean up and throw exception
-                if (isNewUnnamedItem)
+                if (isNewItem)
                 {
                     OMFolder parent = m_Parent as OMFolder;
                     // For a first save, refreshing the parent drops cached children so the

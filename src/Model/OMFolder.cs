@@ -136,12 +136,12 @@ namespace GARRETRA.EC.Directory.Model
                 if (m_OriginalName != m_Name)
                 {
                     // Cannot use SBIP or Path here since metadata name is changed
-                    string sbip = m_Name;
+                    string newName = m_Name;
                     m_Name = m_OriginalName;
                     // Path is built from m_Name, so the old name is put back for a moment; the
                     // trailing slash marks a folder path.
                     string oldsbip = Path + '/';
-                    m_Name = sbip;
+                    m_Name = newName;
                     m_ContentService.RenameFolder(oldsbip, m_Name);
                     m_OriginalName = m_Name;
                 }
@@ -251,8 +251,7 @@ namespace GARRETRA.EC.Directory.Model
                 
                 // Loading the Reports list also loads the StMReports list; if that comes back
                 // null, Reports comes back null as well.
-                Collection StMReports = this.StMReports; //Load Starting Messages Reports
-                if (StMReports == null)
+                if (StMReports == null) //Load Starting Messages Reports
                     m_Reports = null;
                 
                 return m_Reports;

@@ -352,7 +352,7 @@ namespace GARRETRA.EC.Directory.Model
                 if (MatchesSearch(folder))
                 {
                     List<Base> foundObjects = new List<Base>();
-                    foundObjects.Add((Base)folder);
+                    foundObjects.Add(folder);
                     m_WorkerThread.ReportProgress(0, foundObjects);
                 }
             }
@@ -446,10 +446,9 @@ namespace GARRETRA.EC.Directory.Model
                 searchName = searchName.Trim(new char[] { '\"', '\'' });
             }
 
-            char[] seperator = { ';' };
             // Semicolons separate alternatives that are combined with | into one anchored regex.
             // For example, "a*;b?" becomes "^a.*$|^b.$".
-            string[] items = searchName.Split(seperator);
+            string[] items = searchName.Split(';');
             StringBuilder builder = new StringBuilder();
             for (int index = 0; index < items.Length; index++)
             {
@@ -473,14 +472,14 @@ namespace GARRETRA.EC.Directory.Model
             // Include description or not.
             if (xmlSearch.HasAttribute("IncludeDescription"))
                 m_includeDescription = xmlSearch.GetAttribute("IncludeDescription") ==
-                                        bool.TrueString.ToString(CultureInfo.InvariantCulture);
+                                        bool.TrueString;
             else
                 m_includeDescription = false;
 
             // Include subfolders or not
             if (xmlSearch.HasAttribute("IncludeSubfolders"))
                 m_includeSubFolders = xmlSearch.GetAttribute("IncludeSubfolders") ==
-                                        bool.TrueString.ToString(CultureInfo.InvariantCulture);
+                                        bool.TrueString;
             else
                 m_includeSubFolders = true;
 
@@ -567,10 +566,8 @@ namespace GARRETRA.EC.Directory.Model
         {
             // The name or the description can match, but the date rule must also hold. Objects
             // that are not OMBase skip the date check.
-            bool result = false;
-
             // Name
-            result = m_targetPattern.IsMatch(sdsObject.DisplayName);
+            bool result = m_targetPattern.IsMatch(sdsObject.DisplayName);
             
             // Description
             if (m_includeDescription && sdsObject.Description != null)
