@@ -427,7 +427,7 @@ namespace GARRETRA.EC.Directory
             {
                 // ServerStatus must be well-formed XML with a single root; its child nodes are
                 // copied after the fixed fields under MetadataConnection.
-                XElement opConn = XElement.Parse(m_Broker.OMSProvider.ServerStatus);
+                XElement serverStatus = XElement.Parse(m_Broker.OMSProvider.ServerStatus);
 
                 xDoc.Add(new XElement("MetadataConnection", new object[]
                                                              {
@@ -442,7 +442,7 @@ namespace GARRETRA.EC.Directory
                                                                               m_Broker.OMSProvider.UserName),
                                                                  new XElement("DefaultServer", 
                                                                               m_Broker.OMSProvider.DefaultServer),
-                                                                 opConn.Nodes()
+                                                                 serverStatus.Nodes()
                                                              }));
             }
 
@@ -471,7 +471,7 @@ namespace GARRETRA.EC.Directory
                 port,
                 user,
                 password,
-                (string)null);
+                null);
 
             // The old broker is disposed before the new one replaces it, so its events stop
             // reaching this service; the search made with it goes too.

@@ -44,16 +44,16 @@ namespace GARRETRA.EC.Directory
         {
             // Only the first Objects element is read; each child element is one object, and its
             // element name is the class key.
-            XmlNodeList classDefinitions = doc.GetElementsByTagName("Objects");
+            XmlNodeList objectsNodes = doc.GetElementsByTagName("Objects");
             s_Logger.InfoFormat(CultureInfo.InvariantCulture,
                 "File Provider contains {0} object(s)",
-                classDefinitions.Count);
+                objectsNodes.Count);
 
 
             // First, verify that the root node exists
-            if (classDefinitions.Count > 0)
+            if (objectsNodes.Count > 0)
             {
-                foreach (XmlNode objectNode in classDefinitions[0].ChildNodes)
+                foreach (XmlNode objectNode in objectsNodes[0].ChildNodes)
                 {
                     // Management of the objects is handled in a class-wise manner, so that
                     // the mappings will always be of the form Map<ClassName, 'SortedList'>
@@ -111,13 +111,13 @@ namespace GARRETRA.EC.Directory
         /// <param name="className">Full name of type of object to fetch</param>
         /// <param name="parms">
         /// Additional information about the type of object. In the 0th
-        /// position, is the unique id. Optional Parent id to supply in 1st position.
+        /// position, is the unique name. Optional Parent id to supply in 1st position.
         /// </param>
         internal string GetObject(string className, string[] parms)
         {
-            // Despite the name, this value is matched against the Name element, not ID; the first
-            // object whose name matches wins.
-            string id = parms[0];  // Must specify unique id, if it exists
+            // This value is matched against the Name element, not ID; the first object whose name
+            // matches wins.
+            string name = parms[0];
 
             if (m_Objects.ContainsKey(className))
             {
@@ -130,7 +130,7 @@ namespace GARRETRA.EC.Directory
                     // The name goes straight into the XPath inside double quotes, so a name that
                     // contains a double quote breaks the query.
                     if (xmlDef.SelectSingleNode(string.Format(CultureInfo.InvariantCulture,
-                        "{0}[Name = \"{1}\"]", className, id)) != null)
+                        "{0}[Name = \"{1}\"]", className, name)) != null)
                     {
                         return xmlStr;
                     }
@@ -294,9 +294,9 @@ namespace GARRETRA.EC.Directory
             // keeps keys in order.
             foreach (SortedList<string, string> objMap in m_Objects.Values)
             {
-                foreach (string handle in objMap.Values)
+                foreach (string xmlStr in objMap.Values)
                 {
-                    objDef.LoadXml(handle);
+                    objDef.LoadXml(xmlStr);
                     objDef.WriteTo(xml);
                 }
             }
