@@ -118,7 +118,7 @@ namespace GARRETRAObjectManager
         {
             if (string.IsNullOrEmpty(user) ||
                 !(SASOMI.MetadataServer.CheckAccount(user, password) || SASOMI.MetadataServer.RedeemOneTimePassword(user, password)))
-                throw new COMException("The login for " + user + " was refused.", unchecked((int)0x8007052E));
+                throw new COMException("The login for " + user + " was refused.", unchecked((int)GARRETRA.LocalWorkspaceServer.E_LOGINFAILURE));
             return user;
         }
     }

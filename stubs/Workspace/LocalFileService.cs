@@ -102,7 +102,6 @@ namespace GARRETRA
                 ListFolder(listedPath, entries, entryNames);
             }
 
-            int n = entries.Count;
             names = Field(mask, 0, entryNames.ToArray());
             typeNames = Field(mask, 1, entries.Select(TypeName).ToArray());
             typeCategories = Field(mask, 2, entries.Select(Category).ToArray());
