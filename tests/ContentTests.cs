@@ -162,7 +162,7 @@ namespace Tests
             {
                 Directory.CreateDirectory(store["/A/Sub"]);
                 File.WriteAllText(store["/A/p.egp(Project.EG)"], "x");
-                IContentService content = service == "DAV" ? (IContentService)new DAVContentService(new Uri(store.Url)) : new FileContentService(store.Root);
+                IContentService content = service == "DAV" ? new DAVContentService(new Uri(store.Url)) : new FileContentService(store.Root);
 
                 var both = content.FolderContents("/A", eContentType.Both);
                 Assert.Equal(new[] { "p.egp(Project.EG)", "Sub" }, both.Select(p => Path.GetFileName(p.TrimEnd('/'))));

@@ -32,7 +32,6 @@ namespace Tests
             new LocalDataset("CLASSV") { MemberType = "VIEW" }.Write(folder);
         }
 
-        // J4
         [Fact]
         public void LibrariesMergeLiveAndMetadata()
         {
@@ -71,7 +70,6 @@ namespace Tests
             }
         }
 
-        // J5
         [Fact]
         public void DatasetsAndColumns()
         {
@@ -104,7 +102,6 @@ namespace Tests
             }
         }
 
-        // J6
         [Fact]
         public void AssignIsAssignedAndUnassign()
         {
@@ -137,7 +134,7 @@ namespace Tests
             }
         }
 
-        // J5: a library that fails to assign hands its workspace back, so the session and its librefs stay
+        // A library that fails to assign hands its workspace back, so the session and its librefs stay
         [Fact]
         public void FailedAssignmentReturnsTheWorkspace()
         {
@@ -160,7 +157,7 @@ namespace Tests
             }
         }
 
-        // J15: a client-assigned library saved in metadata is listed and read in a new session
+        // A client-assigned library saved in metadata is listed and read in a new session
         [Fact]
         public void SavedLibraryKeepsItsAssignMode()
         {
@@ -178,7 +175,7 @@ namespace Tests
             }
         }
 
-        // J6: the META engine assigns the library that metadata defines
+        // The META engine assigns the library that metadata defines
         [Fact]
         public void MetadataEngineLibrariesAssign()
         {
@@ -232,7 +229,6 @@ namespace Tests
             }
         }
 
-        // J11
         [Fact]
         public void SubmitLogMacrosOptionsAndOutput()
         {
@@ -270,7 +266,6 @@ namespace Tests
             }
         }
 
-        // J18
         [Fact]
         public void BoundLibrariesOfAZOSServer()
         {

@@ -37,7 +37,6 @@ namespace Tests
             return fx.Saved.Elements(type).SingleOrDefault(e => (string)e.Element("Name") == name);
         }
 
-        // J1
         [Fact]
         public void LoginShowsConnectionPropertiesAndDisposeSignsOut()
         {
@@ -120,7 +119,6 @@ namespace Tests
             }
         }
 
-        // J2
         [Fact]
         public void WorkspaceServersListMetadataServersAndLocal()
         {
@@ -136,7 +134,6 @@ namespace Tests
             }
         }
 
-        // J4 (metadata half) and J15
         [Fact]
         public void LibrariesInMetadataLoadSaveAndDelete()
         {
@@ -174,7 +171,6 @@ namespace Tests
             }
         }
 
-        // J13
         [Fact]
         public void FoldersAndTheirObjectsLoad()
         {
@@ -240,7 +236,6 @@ namespace Tests
             }
         }
 
-        // J16
         private static List<Base> RunSearch(DirectoryFixture fx, string xml, out int completions)
         {
             var results = new List<Base>();
@@ -344,7 +339,6 @@ namespace Tests
             }
         }
 
-        // J17
         [Fact]
         public void GetObjectFindsByFullNameAndPathAndClearRefreshes()
         {
@@ -370,7 +364,6 @@ namespace Tests
             }
         }
 
-        // J19
         [Fact]
         public void AccessListShowsGroupsAndSavesChanges()
         {
@@ -404,7 +397,6 @@ namespace Tests
             }
         }
 
-        // J20
         [Fact]
         public void ActionSavesAndLockdownAnswersAsActionSays()
         {
@@ -441,7 +433,7 @@ namespace Tests
             }
         }
 
-        // J20: lockdown loads the repository's actions of the signed-in broker's software component
+        // Lockdown loads the repository's actions of the signed-in broker's software component
         [Theory]
         [InlineData(null, true)]
         [InlineData("Other", false)]
@@ -476,7 +468,7 @@ namespace Tests
             }
         }
 
-        // What the login modes of J3 and the WIP service rest on.
+        // What the login modes and the WIP service rest on.
         [Fact]
         public void StoredLoginsPromptsAndOneTimePasswords()
         {

@@ -27,7 +27,6 @@ namespace Tests
             Assert.Equal("", derivedName);
         }
 
-        // J23
         [Theory]
         [InlineData("report 1.txt", true)]
         [InlineData("a/b", false)]

@@ -5,7 +5,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// J22: connecting and disconnecting a server raise Broker.StateChanged with the server.
+    /// Connecting and disconnecting a server raise Broker.StateChanged with the server.
     /// </summary>
     public class NoticeTests
     {

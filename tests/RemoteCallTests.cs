@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// J21: a host that hands DirectoryService a proxy call gets every result through it, serialized.
+    /// A host that hands DirectoryService a proxy call gets every result through it, serialized.
     /// </summary>
     public class RemoteCallTests
     {

@@ -26,7 +26,6 @@ namespace Tests
             return condition();
         }
 
-        // J3
         [Theory]
         [InlineData("Workspace Server", "ann")]
         [InlineData("Prompt Server", "ann")]
@@ -76,7 +75,6 @@ namespace Tests
             }
         }
 
-        // J7
         [Fact]
         public void UserLibraryIsTheScratchFolder()
         {
@@ -94,7 +92,6 @@ namespace Tests
             }
         }
 
-        // J8
         [Fact]
         public void FolderListsFilesAndFoldersOnDisk()
         {
@@ -119,7 +116,6 @@ namespace Tests
             }
         }
 
-        // J9
         [Fact]
         public void CreateRenameAndDeleteChangeTheDisk()
         {
@@ -151,7 +147,7 @@ namespace Tests
             }
         }
 
-        // J8, J9: Refresh lists the server again, also inside CreateFile
+        // Refresh lists the server again, also inside CreateFile
         [Fact]
         public void RefreshReadsTheServerAgain()
         {
@@ -168,7 +164,7 @@ namespace Tests
             }
         }
 
-        // J9: a second rename starts from the name the first one gave
+        // A second rename starts from the name the first one gave
         [Fact]
         public void RenamingTwiceRenamesFromTheLastName()
         {
@@ -191,7 +187,7 @@ namespace Tests
             }
         }
 
-        // J9: a renamed folder works on its new path
+        // A renamed folder works on its new path
         [Fact]
         public void RenamedFolderTakesItsNewPath()
         {
@@ -208,7 +204,6 @@ namespace Tests
             }
         }
 
-        // J10
         [Theory]
         [InlineData(Server.eTransferMode.Binary)]
         [InlineData(Server.eTransferMode.Text)]
@@ -246,7 +241,6 @@ namespace Tests
             }
         }
 
-        // J12
         [Theory]
         [InlineData(WorkspaceTimeoutEventArgs.eActions.Abandon, true)]
         [InlineData(WorkspaceTimeoutEventArgs.eActions.Wait, false)]
