@@ -475,11 +475,7 @@ namespace GARRETRA.EC.Directory
 
             // The old broker is disposed before the new one replaces it, so its events stop
             // reaching this service; the search made with it goes too.
-            if (m_Broker != null)
-            {
-                m_Broker.Dispose();
-                DropSearch();
-            }
+            DisposeBroker();
             m_Broker = new Broker(omsp);
             m_Broker.AuthenticationManager.LoginRequired += OnLoginRequired;
             m_Broker.WorkspaceTimeout += OnWorkspaceTimeout;
@@ -510,11 +506,7 @@ namespace GARRETRA.EC.Directory
             s_Logger.Debug(string.Format("hostname={0}, port={1}",
                 prov.HostName, prov.Port));
 
-            if (m_Broker != null)
-            {
-                m_Broker.Dispose();
-                DropSearch();
-            }
+            DisposeBroker();
 
             m_Broker = new Broker(prov);
             // A broker built from an arbitrary Provider may have no authentication manager, so the
@@ -570,11 +562,7 @@ namespace GARRETRA.EC.Directory
             omsp.Impersonate(user);
 
             // As in Login and LoginWith, any previous broker and its search are disposed first.
-            if (m_Broker != null)
-            {
-                m_Broker.Dispose();
-                DropSearch();
-            }
+            DisposeBroker();
             m_Broker = new Broker(omsp);
             m_Broker.AuthenticationManager.LoginRequired += OnLoginRequired;
             m_Broker.WorkspaceTimeout += OnWorkspaceTimeout;
@@ -729,10 +717,14 @@ namespace GARRETRA.EC.Directory
         }
 
         /// <summary>
-        /// The search holds the broker it was made with; the next Search makes one with the new broker.
+        /// Disposes the broker of the last sign-in, if any, and the search made with it; the next
+        /// Search makes one with the new broker.
         /// </summary>
-        private void DropSearch()
+        private void DisposeBroker()
         {
+            if (m_Broker == null)
+                return;
+            m_Broker.Dispose();
             if (m_Search != null)
             {
                 m_Search.Dispose();

@@ -566,12 +566,9 @@ namespace GARRETRA.EC.Directory.Model
     {
       lock (m_Sync)
       {
-        if (s_Pools.ContainsKey(this.Name))
-        {
-          Pool pool;
-          if (s_Pools.TryRemove(this.Name, out pool))
-            pool.Dispose();
-        }
+        Pool pool;
+        if (s_Pools.TryRemove(this.Name, out pool))
+          pool.Dispose();
       }
     }
 
